@@ -105,4 +105,14 @@ namespace BeltaRa
             _ => throw new ArgumentOutOfRangeException(nameof(rarity))
         };
     }
+
+    internal enum EpicRarity
+    {
+        Magic,
+        Rare,
+        Epic,
+        Legendary,
+        Mythic,
+        Ancient
+    }
 }

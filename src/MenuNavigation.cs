@@ -77,4 +77,26 @@ namespace BeltaRa
             }
         }
     }
+
+    [System.Flags]
+    internal enum MenuDialog
+    {
+        None = 0,
+        Settlement = 1,
+        StaleOffer = 2,
+        Upgrade = 4,
+        Contributions = 8,
+        Cart = 16,
+        DepositReview = 32
+    }
+
+    internal enum MenuPage
+    {
+        None = 0,
+        Trading,
+        PostalTrade,
+        Development,
+        Leaderboard,
+        Mailbox
+    }
 }

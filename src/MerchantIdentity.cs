@@ -47,4 +47,13 @@ namespace BeltaRa
             return (string[])Keys.Clone();
         }
     }
+
+    internal enum MerchantId
+    {
+        Woodland,
+        Agricultural,
+        Beastmaster,
+        Mountaineer,
+        Industrial
+    }
 }

@@ -48,4 +48,13 @@ namespace BeltaRa
         public string[] Prefabs { get; set; }
         public int[] Amounts { get; set; }
     }
+
+    internal enum PaymentStage
+    {
+        Unknown = 0,
+        TakingPayment,
+        Paid,
+        ApplyingOutcome,
+        Applied
+    }
 }

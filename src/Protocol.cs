@@ -123,4 +123,61 @@ namespace BeltaRa
             return result;
         }
     }
+
+    internal enum Request
+    {
+        Unknown = 0,
+        Sync,
+        Check,
+        TxRecover,
+        TxAck,
+        Commit,
+        Abort,
+        ResetUpgrades,
+        ViewBounty,
+        MailAck,
+        MailQuote,
+        MailDiscard,
+        MailClaim,
+        MailCart,
+        MailDepositCommission,
+        MailTrade,
+        Buy,
+        DepositCommission,
+        Trade,
+        AdjustUpgrade,
+        Upgrade,
+        DirectBrowse = Buy,
+        DirectSettle = Upgrade
+    }
+
+    internal enum Reply
+    {
+        Unknown = 0,
+        State,
+        MailQuote,
+        TxAcked,
+        TxNotCommitted,
+        MailSent,
+        MailDiscarded,
+        MailOffer,
+        MailAcked,
+        Unchanged,
+        Revision,
+        StockRefreshNotice,
+        MerchantNotice,
+        ContractChanged,
+        Error,
+        Prepared,
+        UpgradesReset,
+        Upgraded,
+        Completed
+    }
+
+    // Sent on the wire as an int, so both peers need the same values.
+    internal enum ErrorCode
+    {
+        General = 0,
+        WaitingForCharacter = 1
+    }
 }
