@@ -75,4 +75,16 @@ namespace BeltaRa
         internal TradeCheck(TradeStatus status, long remainingCooldownTicks = 0, string prefab = null)
         { Status = status; RemainingCooldownTicks = remainingCooldownTicks; Prefab = prefab; }
     }
+
+    internal enum TradeStatus
+    {
+        Ready,
+        Settling,
+        Waiting,
+        Incomplete,
+        Cooldown,
+        MissingItem,
+        MissingReward,
+        Postage
+    }
 }

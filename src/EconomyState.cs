@@ -1322,6 +1322,16 @@ namespace BeltaRa
             return changed;
         }
 
+        /// <summary>
+        /// Offered at the merchant's tier within the progression gate, and not requested by the
+        /// player's bounty, as BuyLimit and CheckPurchase demand.
+        /// </summary>
+        internal bool IsListingAvailableTo(BuyListing listing, int tier, long player, BountySpec contract, int unlockedTier)
+        {
+            return listing.UnlockTier <= unlockedTier && MerchantBuyCatalog.IsUnlocked(listing, tier, this)
+                && (contract?.Items == null || !contract.Items.Any(item => item != null && item.Prefab == listing.Prefab));
+        }
+
         internal int AvailableStock(string merchant, string prefab, int cap)
         {
             MerchantStockEntry entry = FindStock(merchant, prefab);

@@ -35,7 +35,7 @@ namespace BeltaRa
         internal static BuyListing[] Listings()
             => Tuning.Monstrum.Items.Where(item => item.BaseStock > 0)
                 .Select(item => MerchantBuyCatalog.Listing(MerchantIdentity.Name(item.Merchant), item.Prefab,
-                    item.UnlockTier, item.BaseUnitPrice, item.BaseStock, pendingConfigured: false, monstrumConfigured: true))
+                    item.UnlockTier, item.BaseUnitPrice, item.BaseStock, premium: false, optional: true))
                 .ToArray();
     }
 

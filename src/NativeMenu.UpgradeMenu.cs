@@ -392,7 +392,7 @@ namespace BeltaRa
             // deposited 30, required 50, value -10 gives "20 / 50". The long cast keeps the sum
             // from overflowing.
             UI.NativeContributionSlider slider = UI.NativeBoundedSlider(row, new Rect(286f, 8f, ShopMinusX, 24f), min, max, cap, amounts[index], deposited >= required && required > 0, value => Math.Max(0, (long)deposited + value).ToString("N0") + " / " + required.ToString("N0"), rows.parent.parent, artwork, GalleryActive);
-            UI.NativeQuantityStepper stepper = AddStepper(row, new Rect(614f, 6f, 144f, 28f), locked: false, amounts[index], min, cap, adjustable, value =>
+            UI.NativeQuantityStepper stepper = AddStepper(row, new Rect(614f, 6f, 144f, 28f), showStock: false, amounts[index], min, cap, adjustable, value =>
             {
                 // Writes into the shared amounts array, which is what the submit path reads.
                 amounts[index] = value;

@@ -14,9 +14,6 @@ using UnityEngine;
 
 namespace BeltaRa
 {
-    [BepInDependency(Jotunn.Main.ModGuid, BepInDependency.DependencyFlags.HardDependency)]
-    [BepInPlugin("belbevan.yamm", "Yet Another Merchant Mod", "1.0.0")]
-    [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
     public partial class Plugin : BaseUnityPlugin
     {
         private void ReceiveMerchantReply(long sender, ZPackage pkg)
@@ -304,8 +301,8 @@ namespace BeltaRa
             }
             catch (Exception exception)
             {
-                // A snapshot that fails to parse forces a full Query 3 seconds later instead of an
-                // incremental Sync.
+                // A snapshot that fails to parse forces a full Sync 3 seconds later instead of an
+                // incremental Check.
                 if (status == Reply.State) { _forceSnapshot = true; _nextNetworkSync = Time.unscaledTime + 3f; }
                 Log.LogError($"Merchant reply error: {exception}");
             }
@@ -483,7 +480,7 @@ namespace BeltaRa
                     // Poll every 3 seconds while there is no state, a full snapshot is forced, or
                     // the admin grant is pending.
                     _nextNetworkSync = Time.unscaledTime + (State == null || _forceSnapshot || RestrictionsRequested && !_remoteAdminTestAllowed ? 3f : SyncCheckSeconds);
-                    SendMerchantRequest(State == null || _forceSnapshot ? Request.Query : Request.Sync, "", "", _clientRevision, null);
+                    SendMerchantRequest(State == null || _forceSnapshot ? Request.Sync : Request.Check, "", "", _clientRevision, null);
                 }
             }
             else if (World.IsHost(world) && _pending.Count > 0 && Time.unscaledTime >= _nextPendingCleanup)
@@ -507,7 +504,7 @@ namespace BeltaRa
             _lastStockNoticeEpoch = 0L;
             _remoteAdminTestAllowed = false;
         }
-        private void SendMerchantRequest(Request action, string merchant, string prefab, int count, int[] amounts)
+        private void SendMerchantRequest(Request action, string merchant, string prefab, int count = 0, int[] amounts = null)
         {
             if (!RemoteClient || !NetworkReady || WorldUid == 0L) return;
             // Pre-increment, so every request gets a fresh token above any earlier one.
@@ -670,10 +667,10 @@ namespace BeltaRa
                 return;
             }
             _nextPaymentRecovery = Time.unscaledTime + 5f;
-            // Applied asks the server to acknowledge (AckTx). Paid asks whether the server
-            // committed (QueryTx). Either is retried every 5 seconds until a TxAcked or
+            // Applied asks the server to acknowledge (TxAck). Paid asks whether the server
+            // committed (TxRecover). Either is retried every 5 seconds until a TxAcked or
             // TxNotCommitted reply arrives.
-            SendCommit(_paymentJournal.Status == PaymentStage.Applied ? Request.AckTx : Request.QueryTx, _paymentJournal.Token);
+            SendCommit(_paymentJournal.Status == PaymentStage.Applied ? Request.TxAck : Request.TxRecover, _paymentJournal.Token);
         }
         private bool PreparePayment(long token, string[] items, int[] amounts)
         {

@@ -34,5 +34,42 @@ Favourite,
 Player,
 Rank
 }
+
+private enum PurchaseStatus
+{
+Ready,
+Waiting,
+InvalidListing,
+NotOffered,
+BountyReserved,
+OutOfStock,
+QuantityTooLarge,
+MissingCoins,
+InsufficientCoins
+}
+
+private enum HostPurchaseStatus
+{
+Pending,
+Blocked,
+PaymentChanged,
+Retry,
+Delivered,
+Refunded
+}
+
+private enum PaymentResult
+{
+Paid,
+Changed,
+Interrupted
+}
+
+private enum Notice
+{
+OrdersRefreshed,
+BountyReady,
+MerchantUpgraded
+}
 }
 }

@@ -350,6 +350,12 @@ namespace BeltaRa {
                 Amount = group.Sum(item => item.Amount) })
                 .OrderBy(item => (int)CategorizeByClass(item.Prefab)).ThenBy(item => item.Prefab).ToArray();
         }
+        // The game's item class of the prefab, None when it is not registered.
+        private static ItemDrop.ItemData.ItemType CategorizeByClass(string prefab) {
+            GameObject item = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(prefab);
+            ItemDrop drop = item == null ? null : item.GetComponent<ItemDrop>();
+            return drop == null ? ItemDrop.ItemData.ItemType.None : drop.m_itemData.m_shared.m_itemType;
+        }
         // One row per prefab across all parcels that have arrived.
         private static IEnumerable<IGrouping<string, MailItem>> ReadyMailGroups(IEnumerable<MailParcel> parcels,
             long now) {

@@ -41,7 +41,7 @@ public partial class Plugin : BaseUnityPlugin
         _commissionDepositAmounts = new int[_commissionDepositContract.Items.Length];
         _navigation.Set(MenuDialog.DepositReview, false);
         _tradeMessage = _buyFeedback = null;
-        _navigation.Set(MenuDialog.Contributions);
+        _navigation.Set(MenuDialog.Contributions, true);
     }
     private void SubmitCommissionDeposit()
     {
@@ -59,7 +59,7 @@ public partial class Plugin : BaseUnityPlugin
         {
             _navigation.Set(MenuDialog.Contributions, false);
             _staleOfferRefundFailed = false;
-            _navigation.Set(MenuDialog.StaleOffer);
+            _navigation.Set(MenuDialog.StaleOffer, true);
             return;
         }
         // Every amount is rechecked against the current limit, because the inventory may have
@@ -77,7 +77,7 @@ public partial class Plugin : BaseUnityPlugin
         if (RemoteClient)
         {
             if (!NetworkReady) return;
-            SendMerchantRequest(MailMode ? Request.DepositCommissionMail : Request.DepositCommission,
+            SendMerchantRequest(MailMode ? Request.MailDepositCommission : Request.DepositCommission,
                 _merchant, BountyOffer.Fingerprint(_commissionDepositContract), 0, amounts);
             _commissionDepositToken = _requestSequence;
             return;
@@ -91,7 +91,7 @@ public partial class Plugin : BaseUnityPlugin
             out var paymentPaths, out var paymentAmounts);
         var payment = TakePayment(paymentPaths, paymentAmounts);
         _tradeMessage = PaymentMessage(payment);
-        if (payment != PaymentResult.Success) return;
+        if (payment != PaymentResult.Paid) return;
         int[] refunds = null;
         var committed = TryPersist(() => { refunds = State.AdjustDeposit(assignment, contract, amounts, Player.m_localPlayer.GetPlayerName(), RestrictionsRemoved); });
         if (!committed)
@@ -270,7 +270,7 @@ public partial class Plugin : BaseUnityPlugin
         _leaderSortDescending = _savedGalleryDescending;
         _savedGalleryScroll = null;
         _savedGalleryShop = null;
-        _navigation.Open(MenuPage.Closed);
+        _navigation.Open(MenuPage.None);
         _galleryMailSelected.Clear();
         ClearGalleryPrompts();
         _contract = null;
@@ -313,7 +313,7 @@ public partial class Plugin : BaseUnityPlugin
         else if (page is >= 4 and <= 8 or 12 or 14) _navigation.Open(MenuPage.Development);
         else _navigation.Open(MenuPage.Trading);
         _leaderCommodities = page == 10;
-        _leaderMetric = _leaderCommodities ? MetricFeather : MetricCoins;
+        _leaderMetric = _leaderCommodities ? LeaderMetric.Commodity : LeaderMetric.Coins;
         _leaderSortDescending = true;
         _leaderSearch = "";
         _leaderCommodity = _leaderCommodities ? "Feathers" : "";
@@ -454,7 +454,7 @@ public partial class Plugin : BaseUnityPlugin
             if (_selectedUpgradeAmounts.Length > 1) _selectedUpgradeAmounts[1] = -10;
         }
         if (page == 6) OpenUpgradeConfirmation();
-        if (page == 11) _navigation.Set(MenuDialog.StaleOffer);
+        if (page == 11) _navigation.Set(MenuDialog.StaleOffer, true);
         if (IsLeaderboard)
         {
             // A fake leaderboard of 15 players. Coins run from 43850 down to 9270, trades from 38

@@ -120,17 +120,17 @@ namespace BeltaRa;
 			LeaderboardRow[] rows = entries.GroupBy(e => e.Player).Select(group => new LeaderboardRow
 			{
 				Name = LeaderPlayerName(group),
-				Coins = group.Sum(e => e.Coins),
+				Coins = group.Sum(e => e.CoinsEarned),
 				Items = group.Sum(e => e.TradedItems),
-				Bounties = group.Sum(e => e.ClaimedBounties),
-				Upgrades = group.Sum(e => e.PurchasedUpgrades),
+				Trades = group.Sum(e => e.Trades),
+				Upgrades = group.Sum(e => e.UpgradesStarted),
 				Favourite = FavouriteMerchant(group)
 			}).ToArray();
 			NativeLeaderboardTable(board, new Rect(8f, 56f, 808f, 436f), rows, new[] { "Coins", "Items", "Bounties", "Upgrades", "Favourite Merchant" }, new[] { LeaderMetric.Coins, LeaderMetric.Items, LeaderMetric.Bounties, LeaderMetric.Upgrades, LeaderMetric.Favourite }, "overview");
 			string[] cards = { "Coins", "Bounties", "Items", "Players" };
 			string[] icons = { "Coins", "", "Wood", "HelmetPointyHat" };
 			// "Players" counts distinct players, one per grouped row.
-			long[] totals = { rows.Sum(r => r.Coins), rows.Sum(r => r.Bounties), rows.Sum(r => r.Items), rows.Length };
+			long[] totals = { rows.Sum(r => r.Coins), rows.Sum(r => r.Trades), rows.Sum(r => r.Items), rows.Length };
 			for (int i = 0; i < cards.Length; i++)
 			{
 				// Cards are parented to root, not the board, and sit below the 500-high overview
@@ -193,9 +193,9 @@ namespace BeltaRa;
 			// The favourite is the merchant with the most trades. Ties go to more traded items,
 			// then to the ordinal name. With no named merchant the result is "-".
 			IGrouping<string, MerchantLeaderboardEntry> merchant = entries
-				.Where(entry => !string.IsNullOrEmpty(entry.FavouriteMerchant))
-				.GroupBy(entry => entry.FavouriteMerchant)
-				.OrderByDescending(group => group.Sum(entry => entry.TradeCount))
+				.Where(entry => !string.IsNullOrEmpty(entry.Merchant))
+				.GroupBy(entry => entry.Merchant)
+				.OrderByDescending(group => group.Sum(entry => entry.Trades))
 				.ThenByDescending(group => group.Sum(entry => entry.TradedItems))
 				.ThenBy(group => group.Key, StringComparer.Ordinal)
 				.FirstOrDefault();

@@ -152,7 +152,7 @@ GameObject arrow = UI.AddContainer(button.transform, new Rect(textX + textWidth 
             if (!GalleryActive && _mailReceipt.Count > 0) { NativeAccountingConfirmation(root, "Mail Received", _mailReceipt, null, DismissMailReceipt, true, false, true); return; }
             if (!GalleryActive && _mailDiscard != null) { BuildDiscardConfirmation(root); return; }
             if (GalleryActive ? _galleryIndex == 17 : _mailInbox) { BuildMailInbox(root); return; }
-            string[] merchants = MenuState == null ? Array.Empty<string>() : EconomyState.Types.Where(kind => MenuState.MerchantUnlocked(kind, "mailorder")).ToArray();
+            string[] merchants = MenuState == null ? Array.Empty<string>() : EconomyState.Types.Where(kind => CanTradeRemotely(kind)).ToArray();
             // 152 above the list, 43 per merchant button (one slot kept for the placeholder text)
             // and 19 below. For example, 3 merchants give 300.
             float height = 152f + Math.Max(1, merchants.Length) * 43f + 19f;

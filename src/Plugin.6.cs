@@ -140,7 +140,7 @@ namespace BeltaRa {
             Transform reaction=!GalleryActive&&_navigation.Page==MenuPage.Trading?_interactionAnchor:null;
             string reactedMerchant=_merchant;
             _cameraReleaseAt=Time.unscaledTime+0.15f;_mailQuoteToken=0L;
-            _navigation.Open(MenuPage.Closed);_interactionAnchor=null;
+            _navigation.Open(MenuPage.None);_interactionAnchor=null;
             CancelCart();_shopAmounts.Clear();
             if(reaction!=null)SpeakAt(reaction,reactedMerchant);
         }
@@ -336,7 +336,7 @@ namespace BeltaRa {
             NorroLor.UI.AddText(modal,new Rect(26f,57f,398f,78f),_staleOfferRefundFailed
                 ?"Your trade has been cancelled. Some materials could not be returned. Contact the server admin."
                 :"Your trade has been cancelled and inventory contents returned",17,
-                align:TextAnchor.MiddleCenter);
+                alignment:TextAnchor.MiddleCenter);
             var okay=NativeDialogSingleAction(modal,450f,209f,()=>{
                 _navigation.Set(MenuDialog.StaleOffer,false);
                 _contract=MenuContract();_tradeMessage=null;
@@ -396,7 +396,7 @@ namespace BeltaRa {
             var row=AddItemRow(rows,new Rect(4f,2+index*36,ConfirmationRowWidth,32f),prefab,label??ItemLabel(prefab),"",
                 false,x,rightPadding,false);
             if(icon!=null)NorroLor.UI.AddSprite(row,new Rect(x,2f,28f,28f),icon);
-            var quantity=NorroLor.UI.AddText(row,new Rect(196f-rightPadding,0,136,32),valueText,17,align:TextAnchor.MiddleRight);
+            var quantity=NorroLor.UI.AddText(row,new Rect(196f-rightPadding,0,136,32),valueText,17,alignment:TextAnchor.MiddleRight);
             quantity.supportRichText=true;quantity.resizeTextForBestFit=false;quantity.horizontalOverflow=HorizontalWrapMode.Overflow;
         }
     }

@@ -104,7 +104,7 @@ namespace BeltaRa
             }
 
             NativeDialogActions(modal, ConfirmationWidth, modalHeight,
-                () => _navigation.Set(MenuDialog.Upgrade), BeginUpgrade, ready);
+                () => _navigation.Set(MenuDialog.Upgrade, false), BeginUpgrade, ready);
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace BeltaRa
                 if (Player.m_localPlayer == null || merchant.Level != _pickerTier ||
                     merchant.ConstructionEndsUtcTicks > 0)
                 {
-                    _navigation.Set(MenuDialog.Contributions);
+                    _navigation.Set(MenuDialog.Contributions, false);
                     return;
                 }
 
@@ -155,7 +155,7 @@ namespace BeltaRa
                         Player.m_localPlayer.GetPlayerID(), merchant.Level, MenuRestrictionsRemoved)
                     .Select(x => x.Prefab).SequenceEqual(_pickerItems.Select(x => x.Prefab)))
                 {
-                    _navigation.Set(MenuDialog.Contributions);
+                    _navigation.Set(MenuDialog.Contributions, false);
                     return;
                 }
             }
@@ -167,7 +167,7 @@ namespace BeltaRa
                 // cleared before it is built.
                 if (!BountyOffer.SameContract(menuContract, _commissionDepositContract))
                 {
-                    _navigation.Set(MenuDialog.Contributions);
+                    _navigation.Set(MenuDialog.Contributions, false);
                     _staleOfferRefundFailed = false;
                     _navigation.Set(MenuDialog.StaleOffer, true);
                     BuildNativeStaleOffer(root);
@@ -219,7 +219,7 @@ namespace BeltaRa
                 }
 
                 if (confirm != null) confirm.interactable = ready;
-                UpdateNativeAddAllButton(addAll);
+                RefreshContributionAddAll(addAll, amounts, caps);
             }
 
             void ResetAmounts()
@@ -261,6 +261,36 @@ namespace BeltaRa
             // Runs once after confirm and Add All exist so their initial state matches the clamped
             // amounts.
             SyncRows();
+        }
+
+        // Coins first; OrderBy is stable, so the other materials keep their catalog order.
+        private int MenuContainerSelectionRank(int index)
+        {
+            return _pickerItems[index].Prefab == "Coins" ? 0 : 1;
+        }
+
+        private int MenuContributionCap(MerchantState merchant, BountySpec contract, AssignedContract assignment, int index, bool development)
+        {
+            return development ? UpgradeAmountLimit(merchant, index) : CommissionDepositLimit(contract.Items[index], assignment);
+        }
+
+        // What the row still needs, before the cap on what the player carries.
+        private int NativeRemainingAllowed(MerchantState merchant, BountySpec contract, AssignedContract assignment, int index, bool development)
+        {
+            return development ? MerchantUpgradeCatalog.RemainingAmount(MenuState, merchant, _pickerItems[index].Prefab)
+                : BountyValidation.Outstanding(contract.Items[index], assignment);
+        }
+
+        // Materials go in at once; a postal deposit is reviewed first, with its postage.
+        private void ConfirmContributionPicker(bool development)
+        {
+            if (development)
+            {
+                _navigation.Set(MenuDialog.Contributions, false);
+                SubmitMaterialAdjustments();
+            }
+            else if (MenuMailMode) _navigation.Set(MenuDialog.DepositReview, true);
+            else SubmitCommissionDeposit();
         }
 
         /// <summary>
@@ -432,13 +462,13 @@ namespace BeltaRa
 
             if (!IsLeaderboard && !IsDevelopment)
             {
-                _purchaseFeedback = AddText(root, new Rect(NativeUpgradeRightPadding, 628, 805, 24), "", 14, false, TextAlign: TextAnchor.MiddleLeft);
+                _purchaseFeedback = AddText(root, new Rect(NativeUpgradeRightPadding, 628, 805, 24), "", 14, false, alignment: TextAnchor.MiddleLeft);
                 RefreshPurchaseFeedback();
             }
             else if (IsDevelopment && !string.IsNullOrEmpty(_tradeMessage))
             {
                 float messageY = (development ? 57 : 78) + DevelopmentFrameHeight(menuMerchant) + 3f;
-                AddText(root, new Rect(development ? 205 : 85, messageY, development ? 450 : 690, 24), _tradeMessage, 15, false, TextAlign: TextAnchor.MiddleLeft);
+                AddText(root, new Rect(development ? 205 : 85, messageY, development ? 450 : 690, 24), _tradeMessage, 15, false, alignment: TextAnchor.MiddleLeft);
             }
             BuildPrompt(root);
         }

@@ -142,6 +142,9 @@ namespace BeltaRa
             RefreshShopStock();
         }
 
+        // The highest tier whose progression gate is open.
+        private int UnlockedRequirementPrereqs() => MenuHighestUnlockedTier();
+
         private int BuyLimit(BuyListing listing)
         {
             // Nothing can be bought for a prefab that the merchant's purchase contract requests,

@@ -235,7 +235,7 @@ namespace BeltaRa
                 // part count, that many amounts, then the admin flag. The client has to write them
                 // in exactly this order.
                 var request=Protocol.ReadRequest(pkg.ReadString());long token=pkg.ReadLong();
-                if(request==Request.Invalid){Reject(sender,token,"Unknown request.");return;}
+                if(request==Request.Unknown){Reject(sender,token,"Unknown request.");return;}
                 // Until this world is hosted, only Sync and ResetUpgrades get a rejection. Every
                 // other request is dropped silently.
                 if(!World.IsHost(WorldUid))

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using NorroLor.UI;
+using static NorroLor.UI;
 
 namespace BeltaRa
 {

@@ -398,7 +398,7 @@ namespace NorroLor
                 if (button.targetGraphic != null) button.targetGraphic.canvasRenderer.SetColor(Color.white);
             }
             const float inset = 6f;
-            var width = rect.width - 2f * inset, height = rect.height - 2f * inset;
+            float width = rect.width - 2f * inset, height = rect.height - 2f * inset;
             var clip = AddContainer(parent, new Rect(rect.x + inset, rect.y + inset, width, height), false);
             clip.AddComponent<RectMask2D>();
             // The override sprite is preferred, matching what the frame currently shows.
@@ -473,6 +473,13 @@ namespace NorroLor
             private int _value;
             private bool _enabled;
             internal Action<int> Changed;
+
+            // Shows a value within the current bounds without firing Changed.
+            internal int Value
+            {
+                get { return _value; }
+                set { Set(value, _minimum, _maximum, _enabled, true); }
+            }
 
             /// <summary>
             /// The maximum is raised to the minimum, so an inverted range collapses to a single

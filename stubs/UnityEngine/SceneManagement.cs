@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine.SceneManagement: the active scene.
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; internal set; }
+    }
+
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() { return new Scene { name = "main" }; }
+    }
+}
