@@ -221,7 +221,8 @@ namespace BeltaRa
                 accounts,
                 () => _navigation.Set(MenuDialog.Cart, false),
                 StartCartCheckout,
-                confirm_available && !CheckoutBusy);
+                confirm_available && !CheckoutBusy,
+                true);
         }
         private void StartCartCheckout()
         {

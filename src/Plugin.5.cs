@@ -14,6 +14,7 @@ namespace BeltaRa
         {
             Transform list = UI.AddContainer(parent, rect, false).transform;
             bool commodity = headings.Length == 1;
+            entries = RankLeaderboard(entries, commodity);
             float width = rect.width - 17f;
             float player = 62f;
             // Despite the names, player is the width of the Rank column and rankSlot is the width
@@ -34,18 +35,10 @@ namespace BeltaRa
             List<Action> headers = new List<Action>(); Dictionary<LeaderboardRow, Transform> rowObjects = new Dictionary<LeaderboardRow, Transform>(); Dictionary<LeaderboardRow, Text> rankLabels = new Dictionary<LeaderboardRow, Text>();
             Action<Rect, string, LeaderMetric> heading = (box, text, metric) =>
             {
-                GameObject button = UI.AddContainer(list, box, false);
-                Image image = button.AddComponent<Image>(); image.color = UI.NativeHitArea;
-                Button control = button.AddComponent<Button>(); control.targetGraphic = image; control.interactable = !GalleryActive;
-                // Clicking the active metric flips direction, and a newly chosen metric always
-                // starts descending. The table is rebuilt through the dirty flag rather than
-                // updated in place.
-                control.onClick.AddListener(() => { _leaderSortDescending = _leaderMetric == metric ? !_leaderSortDescending : true; _leaderMetric = metric; _nativeDirty = true; });
-                Text label = UI.AddText(button.transform, new Rect(0, 0, box.width - 14f, box.height), text, 16, false, Color.white, TextAnchor.MiddleCenter);
-                float textWidth = Mathf.Min(box.width - 14f, label.preferredWidth + 2f), textX = (box.width - textWidth - 12f) / 2;
-                UI.SetRect(label.gameObject, new Rect(textX, 0, textWidth, box.height));
-GameObject arrow = UI.AddContainer(button.transform, new Rect(textX + textWidth + 4f, (box.height - 6f) / 2f, 8f, 6f), false); NativeSortTriangle sortArrow = arrow.AddComponent<NativeSortTriangle>(); sortArrow.raycastTarget = false;
-                headers.Add(() => { Color color = _leaderMetric == metric ? UI.NativeHeadingColor : Color.white; label.color = color; sortArrow.Ascending = _leaderSortDescending; sortArrow.color = color; sortArrow.SetVerticesDirty(); });
+                // A newly chosen metric starts in its own direction, the active one flips; the
+                // table is rebuilt through the dirty flag rather than updated in place.
+                Action<bool, bool> restyle = NativeLeaderboardAction(list, box, text, () => { SelectLeaderboardMetric(metric); _nativeDirty = true; });
+                headers.Add(() => restyle(_leaderMetric == metric, _leaderSortDescending));
             };
             heading(new Rect(4, 5, player - 6f, 32f), "Rank", LeaderMetric.Rank); heading(new Rect(player + 9f, 5, rankSlot - 14f, 32f), "Player", LeaderMetric.Player);
             for (int i = 0; i < headings.Length; i++) { LeaderMetric metric = metrics[i]; heading(metric == LeaderMetric.Favourite ? new Rect(columns[i] + 5, 5, favourite - 10f, 32f) : new Rect(columns[i], 5, slots[i] - 5f, 32f), headings[i], metric); }
@@ -70,7 +63,7 @@ GameObject arrow = UI.AddContainer(button.transform, new Rect(textX + textWidth 
                 UI.AddFill(row, new Rect(0, 0, width - 4f, 33f), UI.NativeWithAlpha(UI.NativeRowColor, 0.26f));
                 // Add throws if the same row appears twice in entries.
                 rowObjects.Add(entry, row);
-                rankLabels.Add(entry, UI.AddText(row, new Rect(7, 0, player - 11f, 33f), "", 16, false, Color.white, TextAnchor.MiddleCenter));
+                rankLabels.Add(entry, UI.AddText(row, new Rect(7, 0, player - 11f, 33f), LeaderRank(loop, entries.Length), 16, false, Color.white, TextAnchor.MiddleCenter));
                 UI.AddText(row, new Rect(player + 6f, 0, rankSlot - 14f, 33f), entry.Name, 16, false, null, TextAnchor.MiddleLeft);
                 long[] values = commodity ? new[] { entry.Selected } : new[] { entry.Coins, entry.Items, entry.Trades, entry.Upgrades };
                 for (int i = 0; i < values.Length; i++)
@@ -219,6 +212,7 @@ GameObject arrow = UI.AddContainer(button.transform, new Rect(textX + textWidth 
             bool idle = MailActionsAvailable; Transform window = AddModal(root, "Mail", new Rect(110, 0, 640, 530), true);
             UI.AddDivider(window, 22f, 53f, 596f);
             AddButton(window, new Rect(420f, 15f, 135f, 32f), allSelected ? "Deselect All" : "Select All", () => { selection.Clear(); if (!allSelected) selection.UnionWith(available.Select(item => item.Prefab)); }, idle && available.Length > 0);
+            AddButton(window, new Rect(279f, 15f, 135f, 32f), "Discard", () => { _mailDiscard = available.Where(item => selection.Contains(item.Prefab)).ToArray(); }, idle && available.Any(item => selection.Contains(item.Prefab)));
             NativeResetButton(window, new Rect(561f, 15f, 32f, 32f), RefreshMail);
             AddButton(window, new Rect(599, 15, 31, 32), "X", CloseInfo, true, true, UI.ButtonKind.Normal);
             // Precedence matters here. A pending discard also sets _mailClaimToken, so it must be

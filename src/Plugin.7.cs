@@ -203,8 +203,9 @@ namespace BeltaRa
             Button confirm = null;
             Button addAll = null;
             var steppers = new NativeQuantityStepper[amounts.Length];
-            // Amounts are clamped between 0 and their cap in place. Confirm is enabled only while
-            // at least one amount is non-zero.
+            var minimums = new int[amounts.Length];
+            // Amounts are clamped between their row's minimum (a withdrawal) and their cap in
+            // place. Confirm is enabled only while at least one amount is non-zero.
             void SyncRows()
             {
                 bool ready = false;
@@ -212,7 +213,7 @@ namespace BeltaRa
                 {
                     var stepper = steppers[n];
                     if (stepper == null) continue;
-                    if (amounts[n] < 0) amounts[n] = 0;
+                    if (amounts[n] < minimums[n]) amounts[n] = minimums[n];
                     if (amounts[n] > caps[n]) amounts[n] = caps[n];
                     if (stepper.Value != amounts[n]) stepper.Value = amounts[n];
                     ready |= amounts[n] != 0;
@@ -251,6 +252,7 @@ namespace BeltaRa
                 // The minimum is negative, meaning up to this much can be withdrawn. A missing
                 // assignment allows no withdrawal.
                 int minimum = development ? -UpgradeWithdrawalLimit(merchant, index) : -(assignment?.WithdrawableDeposit(prefab, MenuRestrictionsRemoved) ?? 0);
+                minimums[index] = minimum;
                 steppers[index] = NativeContributionRow(scroll, row, prefab, name, contributed, target,
                     minimum, caps[index], amounts, index, SyncRows, addAllImage,
                     !development && menuContract.Grand && prefab == menuContract.PreferredPrefab);

@@ -174,6 +174,8 @@ public static class GameAssets
 {
     private static List<GameObject> s_items;
     private static List<GameObject> s_others;
+    // Optional content whose item prefabs are registered (Items.txt lines tagged with its name); set by the start.
+    public static string[] Content = new string[0];
 
     public static Sprite Icon(string name)
     {
@@ -222,7 +224,10 @@ public static class GameAssets
         foreach (string line in Resource("Items.txt"))
         {
             string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            items.Add((parts[0], parts.Length > 1 && int.TryParse(parts[1], out int stack) ? stack : 1));
+            if (parts.Length < 3 || Content.Contains(parts[2], StringComparer.OrdinalIgnoreCase))
+            {
+                items.Add((parts[0], parts.Length > 1 && int.TryParse(parts[1], out int stack) ? stack : 1));
+            }
         }
         foreach ((string name, int stack) in new[] { ("Coins", 999), ("Wood", 50), ("Stone", 50), ("Resin", 50), ("Hammer", 1) })
         {
@@ -351,7 +356,7 @@ public static class GameAssets
         munin.m_isMunin = true;
         munin.m_visual = new GameObject("visual");
         munin.m_visual.transform.SetParent(raven.transform, false);
-        munin.m_visual.AddComponent<Animator>();
+        munin.m_visual.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
         munin.m_visual.AddComponent<MeshRenderer>();
         foreach (string name in new[] { "StartTemple", "Vendor_BlackForest" })
         {

@@ -180,7 +180,11 @@ public class ZoneSystem : MonoBehaviour
                 m_locations.Add(GameAssets.VanillaLocation(location));
             }
         }
+        s_locationsSetUp?.Invoke();
     }
+
+    // Called once the game's own locations are set up, before the world loads (the start hands Jotunn's event to it).
+    public static Action s_locationsSetUp;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroy()
@@ -210,7 +214,28 @@ public class ZoneSystem : MonoBehaviour
     }
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void SetGlobalKey(string name)
+    {
+        m_globalKeys.Add(name.ToLowerInvariant());
+        SendGlobalKeys();
+    }
+
+    // The server hands its global keys to every client, on a change and when a peer joins.
+    private void SendGlobalKeys()
+    {
+        if (ZRoutedRpc.instance != null && ZNet.instance != null && ZNet.instance.IsServer())
+        {
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "GlobalKeys", string.Join("\n", m_globalKeys));
+        }
+    }
+
+    private void RPC_GlobalKeys(long sender, string keys)
+    {
+        if (ZNet.instance != null && !ZNet.instance.IsServer())
+        {
+            m_globalKeys = new HashSet<string>(keys.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
     public bool IsZoneLoaded(Vector2s zoneID) => m_loadedZones.ContainsKey(zoneID);
     public IEnumerable<LocationInstance> GetLocationList() => m_locationInstances.Values;
 
@@ -538,6 +563,7 @@ public class ZoneSystem : MonoBehaviour
         {
             m_rpcOwner = ZRoutedRpc.instance;
             m_rpcOwner.Register<ZPackage>("LocationIcons", RPC_LocationIcons);
+            m_rpcOwner.Register<string>("GlobalKeys", RPC_GlobalKeys);
         }
         if (ZNet.instance == null || !ZNet.instance.IsReady() || WorldGenerator.instance == null)
         {
@@ -556,6 +582,7 @@ public class ZoneSystem : MonoBehaviour
         {
             m_lastPeerCount = ZNet.instance.GetPeers().Count;
             SendLocationIcons();
+            SendGlobalKeys();
         }
         SpawnMode mode = ZNet.instance.IsServer() ? SpawnMode.Full : SpawnMode.Client;
         foreach (Vector3 point in ZNetScene.ReferencePoints())
@@ -626,6 +653,7 @@ public class ZoneSystem : MonoBehaviour
         {
             m_pendingInstances.Add((reader.ReadString(), new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()), reader.ReadBoolean()));
         }
+        ResolvePendingInstances();
         m_globalKeys.Clear();
         int keys = reader.ReadInt32();
         for (int i = 0; i < keys; i++)

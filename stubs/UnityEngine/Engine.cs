@@ -71,7 +71,8 @@ namespace UnityEngine
             s_gameObjects.Clear();
             s_destroyQueue.Clear();
             s_coroutines.Clear();
-            Time.time = Time.unscaledTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
+            // Unscaled time runs from the process's start, so statics that keep it stay valid for a next world.
+            Time.time = Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             Input.s_held.Clear();
             Input.s_next.Clear();
