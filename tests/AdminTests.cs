@@ -1,31 +1,12 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
 using HarmonyLib;
 using UnityEngine;
-using Xunit;
 
 namespace BeltaRa.Tests
 {
     // The leaderboard, the UI gallery, admin test mode, the settings and the window, as the start runs them.
     [Collection("Game")]
-    public sealed class AdminTests : IDisposable
+    public sealed class AdminTests : TempFolders
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "beltara-admin-" + Guid.NewGuid().ToString("N"));
-
-        private string Temp() => Path.Combine(_root, Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
-
         // The screen's lines without their numbers, joined by '|', so rows read as "rank|name|coins|...".
         private static string Rows(string screen) => string.Join("|", screen.Split('\n').Select(l => Regex.Replace(l.Trim(), @"^\d+\. ", "")));
 
@@ -173,37 +154,16 @@ namespace BeltaRa.Tests
         [Fact]
         public void OnlyAnAdminClientIsGrantedRemoveRestrictions()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string serverData = Temp();
-            var lines = new BlockingCollection<string>();
-            var server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" --server {port} --data \"{serverData}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-            server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.Start();
-            server.BeginOutputReadLine();
-            try
+            using (var server = new ChildServer(serverData))
             {
-                string Await(string pattern)
-                {
-                    var watch = Stopwatch.StartNew();
-                    while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                    {
-                        if (Regex.IsMatch(line, pattern)) return line;
-                    }
-                    throw new TimeoutException("The server did not print " + pattern);
-                }
-                Await("^Ready: dedicated server");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                Match site = Regex.Match(Await("^Woodland Merchant: goto"), @"goto (\S+) (\S+)");
+                Match site = server.Site();
                 foreach (bool admin in new[] { true, false })
                 {
                     string data = Temp();
                     Directory.CreateDirectory(data);
                     File.WriteAllText(Cfg(data), "[General]\nRemoveRestrictions = true\n");
-                    string[] args = { "--connect", "127.0.0.1:" + port, "--data", data, "--player", admin ? "Admin" : "Guest", admin ? "--admin" : "" };
+                    string[] args = { "--connect", "127.0.0.1:" + server.Port, "--data", data, "--player", admin ? "Admin" : "Guest", admin ? "--admin" : "" };
                     using (var client = new Session(args, TextWriter.Null))
                     {
                         if (admin)
@@ -230,11 +190,6 @@ namespace BeltaRa.Tests
                         Assert.Equal(admin, !client.Run("yamm_ui_gallery").Contains("requires authorized RemoveRestrictions"));
                     }
                 }
-            }
-            finally
-            {
-                server.Kill(true);
-                server.WaitForExit(10000);
             }
         }
     }

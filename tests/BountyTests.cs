@@ -1,29 +1,15 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
-using Xunit;
-
 namespace BeltaRa.Tests
 {
     // The bounty jobs (J14-J17) and optional-content rewards (J30) run from the start as a player runs them.
     [Collection("Game")]
-    public sealed class BountyTests : IDisposable
+    public sealed class BountyTests : TempFolders
     {
         private static readonly string[] Goods = { "Wood", "Resin", "Raspberry", "Feathers" };
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "beltara-bounty-" + Guid.NewGuid().ToString("N"));
 
-        private string Temp() => Path.Combine(_root, Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
+        public override void Dispose()
         {
             GameAssets.Content = new string[0];
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+            base.Dispose();
         }
 
         // The bounty card as the screen prints it: each item with "deposited / required", then the coin reward.
@@ -172,40 +158,14 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientSettlesAndTheSameCharacterElsewhereSeesTheBountyUpdated()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string example = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-            Process Start(string args, BlockingCollection<string> lines)
-            {
-                var p = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{example}\" {args}")
-                    { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-                p.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-                p.Start();
-                p.BeginOutputReadLine();
-                return p;
-            }
-            string Printed(BlockingCollection<string> lines, string pattern)
-            {
-                var watch = Stopwatch.StartNew();
-                while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                {
-                    if (Regex.IsMatch(line, pattern)) return line;
-                }
-                throw new TimeoutException("Not printed: " + pattern);
-            }
             // J16 on a client: the bounty, all deposited, is handed in by the same character from another seat while
             // this one's settlement dialog is open; this one sees "Bounty Updated" and is paid nothing.
-            var serverLines = new BlockingCollection<string>();
-            var otherLines = new BlockingCollection<string>();
-            Process server = Start($"--server {port} --data \"{Temp()}\"", serverLines), other = null;
+            var server = new ChildServer(Temp());
+            Child other = null;
             try
             {
-                Printed(serverLines, "^Ready: dedicated server");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                string site = Regex.Match(Printed(serverLines, "^Woodland Merchant: goto"), @"goto (\S+ \S+)").Groups[1].Value;
-                using (var s = new Session(new[] { "--connect", "127.0.0.1:" + port, "--data", Temp(), "--player", "Cy" }, TextWriter.Null))
+                string site = server.Site().Groups["at"].Value;
+                using (var s = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--data", Temp(), "--player", "Cy" }, TextWriter.Null))
                 {
                     Give(s, 200);
                     s.Run("goto " + site);
@@ -219,17 +179,17 @@ namespace BeltaRa.Tests
                     s.Run("click Settle Bounty");
                     Await(s, @"\. \[Confirm\]\n");
                     // The same character, on another seat, hands the bounty in first.
-                    other = Start($"--connect 127.0.0.1:{port} --data \"{Temp()}\" --player Cy", otherLines);
+                    other = new Child("--connect", $"127.0.0.1:{server.Port}", "--data", Temp(), "--player", "Cy");
                     foreach (string line in new[] { "goto " + site, "interact Woodland_Trader", "wait 1.5", "click Settle Bounty", "click Confirm", "wait 0.5", "inventory" })
                     {
-                        other.StandardInput.WriteLine(line);
+                        other.Send(line);
                     }
-                    other.StandardInput.Close();
-                    for (int i = 0; i < 120 && !other.HasExited; i++)
+                    other.Process.StandardInput.Close();
+                    for (int i = 0; i < 120 && !other.Process.HasExited; i++)
                     {
                         s.Run("wait 0.25");
                     }
-                    Assert.Equal($"Coins {reward}", Printed(otherLines, "^Coins "));
+                    Assert.Equal($"Coins {reward}", other.Await("^Coins "));
                     Await(s, @"\. Bounty Updated\n");
                     s.Run("click Okay");
                     s.Run("click Confirm");
@@ -238,10 +198,9 @@ namespace BeltaRa.Tests
             }
             finally
             {
-                foreach (Process p in new[] { other, server }.Where(p => p != null))
+                foreach (Child p in new[] { other, server }.Where(p => p != null))
                 {
-                    p.Kill(true);
-                    p.WaitForExit(10000);
+                    p.Dispose();
                 }
             }
         }

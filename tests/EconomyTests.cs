@@ -1,12 +1,8 @@
-using System;
-using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
-using Xunit;
 
 namespace BeltaRa.Tests
 {

@@ -1,14 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
 using UnityEngine;
-using Xunit;
 
 namespace BeltaRa.Tests
 {
@@ -256,33 +246,13 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientSendsCollectsAndDiscardsMailThroughTheServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string root = Path.Combine(Path.GetTempPath(), "beltara-mailc-" + Guid.NewGuid().ToString("N"));
-            var lines = new BlockingCollection<string>();
-            var server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" --server {port} --data \"{Path.Combine(root, "s")}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-            server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.Start();
-            server.BeginOutputReadLine();
+            var server = new ChildServer(Path.Combine(root, "s"));
             try
             {
-                string Await(string pattern)
-                {
-                    var watch = Stopwatch.StartNew();
-                    while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                    {
-                        if (Regex.IsMatch(line, pattern)) return line;
-                    }
-                    throw new TimeoutException("The server did not print " + pattern);
-                }
-                Await("^Ready: dedicated server");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                Match site = Regex.Match(Await("^Woodland Merchant: goto -1289"), @"goto (\S+) (\S+)");
+                Match site = server.Site("^Woodland Merchant: goto -1289");
                 int x = int.Parse(site.Groups[1].Value), z = int.Parse(site.Groups[2].Value);
-                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + port, "--admin", "--data", Path.Combine(root, "c") }, TextWriter.Null))
+                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--admin", "--data", Path.Combine(root, "c") }, TextWriter.Null))
                 {
                     string Run(params string[] steps) => string.Concat(steps.Select(client.Run));
                     Run($"goto {x} {z}");
@@ -306,8 +276,7 @@ namespace BeltaRa.Tests
             }
             finally
             {
-                server.Kill(true);
-                server.WaitForExit(10000);
+                server.Dispose();
                 if (Directory.Exists(root)) Directory.Delete(root, true);
             }
         }

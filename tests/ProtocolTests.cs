@@ -1,5 +1,3 @@
-using Xunit;
-
 namespace BeltaRa.Tests
 {
     public class ProtocolTests

@@ -1,31 +1,12 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
 using UnityEngine;
 using UnityEngine.UI;
-using Xunit;
 
 namespace BeltaRa.Tests
 {
     // The shop jobs (J10-J13) run from the start as a player runs them, on a hosted world and on a client of a server.
     [Collection("Game")]
-    public sealed class ShopTests : IDisposable
+    public sealed class ShopTests : TempFolders
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "beltara-shop-" + Guid.NewGuid().ToString("N"));
-
-        private string Temp() => Path.Combine(_root, Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
-
         // A shop row as the screen prints it: name, price, then the stepper "input: "N" / stock" with its − and +.
         private sealed class Row
         {
@@ -97,32 +78,11 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientBuysThroughTheServerIsRefusedWhenItsCoinsGoAndHearsTheRefresh()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
             string serverData = Temp(), clientData = Temp();
-            var lines = new BlockingCollection<string>();
-            var server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" --server {port} --data \"{serverData}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-            server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.Start();
-            server.BeginOutputReadLine();
-            try
+            using (var server = new ChildServer(serverData))
             {
-                string Server(string pattern)
-                {
-                    var watch = Stopwatch.StartNew();
-                    while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                    {
-                        if (Regex.IsMatch(line, pattern)) return line;
-                    }
-                    throw new TimeoutException("The server did not print " + pattern);
-                }
-                Server("^Ready: dedicated server");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                Match site = Regex.Match(Server("^Woodland Merchant: goto"), @"goto (\S+) (\S+)");
-                using (var c = new Session(new[] { "--connect", "127.0.0.1:" + port, "--data", clientData }, TextWriter.Null))
+                Match site = server.Site();
+                using (var c = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--data", clientData }, TextWriter.Null))
                 {
                     c.Run($"goto {site.Groups[1].Value} {site.Groups[2].Value}");
                     c.Run("give Coins 100");
@@ -159,11 +119,6 @@ namespace BeltaRa.Tests
                     Await(c, @"Pine Cone\n\d+\. 5\n\d+\. input: ""0"" / 23\n");
                     Assert.Matches(@"\. Refresh in (1 minute|\d+ seconds)\n", c.Run("screen"));
                 }
-            }
-            finally
-            {
-                server.Kill(true);
-                server.WaitForExit(10000);
             }
         }
 

@@ -1,13 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
-using Xunit;
-
 namespace BeltaRa.Tests
 {
     // Tests that start the stand-in game share its statics and Harmony's patches: one at a time, never beside others.
@@ -17,17 +7,8 @@ namespace BeltaRa.Tests
     }
 
     [Collection("Game")]
-    public sealed class StartTests : IDisposable
+    public sealed class StartTests : TempFolders
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "beltara-start-" + Guid.NewGuid().ToString("N"));
-
-        private string Temp() => Path.Combine(_root, Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
-
         // The Woodland shop of the default world, as the start prints it.
         private static void AssertShop(string screen)
         {
@@ -52,42 +33,15 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientOfAServerSeesTheSameShop()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string example = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-            var lines = new BlockingCollection<string>();
-            var server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{example}\" --server {port} --data \"{Temp()}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-            server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.Start();
-            server.BeginOutputReadLine();
-            try
+            using (var server = new ChildServer(Temp()))
             {
-                string Await(string pattern)
-                {
-                    var watch = Stopwatch.StartNew();
-                    while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                    {
-                        if (Regex.IsMatch(line, pattern)) return line;
-                    }
-                    throw new TimeoutException("The server did not print " + pattern);
-                }
-                Await("^Ready: dedicated server");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                Match site = Regex.Match(Await("^Woodland Merchant: goto"), @"goto (\S+) (\S+)");
-                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + port, "--data", Temp() }, TextWriter.Null))
+                Match site = server.Site();
+                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--data", Temp() }, TextWriter.Null))
                 {
                     client.Run($"goto {site.Groups[1].Value} {site.Groups[2].Value}");
                     Assert.Contains("Interact with Woodland Trader", client.Run("interact Woodland_Trader"));
                     AssertShop(client.Run("screen"));
                 }
-            }
-            finally
-            {
-                server.Kill(true);
-                server.WaitForExit(10000);
             }
         }
     }

@@ -1,37 +1,18 @@
-using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Serialization;
-using Example;
 using HarmonyLib;
 using UnityEngine;
-using Xunit;
 
 namespace BeltaRa.Tests
 {
     // Sites, terrain, pins and saves on a hosted world (jobs J1, J2, J4, J5, J33).
     [Collection("Game")]
-    public sealed class SyncTests : IDisposable
+    public sealed class SyncTests : TempFolders
     {
         internal static readonly string[] Merchants = { "Woodland", "Agricultural", "Beastmaster", "Mountaineer", "Industrial" };
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "beltara-sync-" + Guid.NewGuid().ToString("N"));
-
-        internal string Temp() => Path.Combine(_root, Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
-        {
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
-
         internal static Vector3 NearestSite(string merchant) =>
             ZoneSystem.instance.GetLocationList().Where(l => l.m_location?.m_prefabName == "YAMM_Location_" + merchant)
                 .Select(l => l.m_position).OrderBy(p => Vector3.Distance(p, Player.m_localPlayer.transform.position)).First();
@@ -157,81 +138,24 @@ namespace BeltaRa.Tests
         }
     }
 
-    // A run of the start in its own process: fed lines on standard input, its output read line by line.
-    internal sealed class Child : IDisposable
-    {
-        private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
-        private readonly ConcurrentQueue<string> _all = new ConcurrentQueue<string>();
-        internal readonly Process Process;
-
-        internal Child(params string[] args)
-        {
-            string example = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            info.ArgumentList.Add(example);
-            foreach (string arg in args) info.ArgumentList.Add(arg);
-            Process = new Process { StartInfo = info };
-            Process.OutputDataReceived += (_, e) => { if (e.Data != null) { _lines.Add(e.Data); _all.Enqueue(e.Data); } };
-            Process.Start();
-            Process.BeginOutputReadLine();
-        }
-
-        // A hosted world on that data folder that runs these lines and quits; returns all it printed.
-        internal static string Run(string data, params string[] lines)
-        {
-            using (var child = new Child("--data", data))
-            {
-                foreach (string line in lines) child.Send(line);
-                child.Process.StandardInput.Close();
-                Assert.True(child.Process.WaitForExit(60000), "the start did not quit");
-                child.Process.WaitForExit();
-                return string.Join("\n", child._all);
-            }
-        }
-
-        internal void Send(string line) => Process.StandardInput.WriteLine(line);
-
-        internal string Await(string pattern, double seconds = 60)
-        {
-            var watch = Stopwatch.StartNew();
-            while (_lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, seconds - watch.Elapsed.TotalSeconds))))
-            {
-                if (Regex.IsMatch(line, pattern)) return line;
-            }
-            throw new TimeoutException("No line matched " + pattern + ":\n" + string.Join("\n", _all.TakeLast(40)));
-        }
-
-        public void Dispose()
-        {
-            if (!Process.HasExited) Process.Kill(true);
-            Process.WaitForExit(10000);
-            Process.Dispose();
-        }
-    }
-
     // A dedicated server in its own process for the client jobs (J3, J34, J35, J36).
     public sealed class ServerFixture : IDisposable
     {
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "beltara-net-" + Guid.NewGuid().ToString("N"));
-        internal readonly int Port;
-        internal readonly Child Server;
+        internal readonly ChildServer Server;
         internal readonly Vector3 Site;
 
         public ServerFixture()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Server = new Child("--server", Port.ToString(), "--data", Path.Combine(Root, "server"));
-            Server.Await("^Ready: dedicated server");
-            Server.Send("yamm_find_merchants");
-            Match site = Regex.Match(Server.Await("^Woodland Merchant: goto"), @"goto (\S+) (\S+)");
+            Server = new ChildServer(Path.Combine(Root, "server"));
+            Match site = Server.Site();
             Site = new Vector3(float.Parse(site.Groups[1].Value), 0f, float.Parse(site.Groups[2].Value));
         }
 
         internal Session Client(string player, TextWriter output = null) =>
             new Session(new[] { "--connect", "127.0.0.1:" + Port, "--data", Path.Combine(Root, player), "--player", player }, output ?? TextWriter.Null);
+
+        internal int Port => Server.Port;
 
         internal string Goto => $"goto {Site.x} {Site.z}";
 

@@ -1,6 +1,3 @@
-using System;
-using Xunit;
-
 namespace BeltaRa.Tests
 {
     public class TuningTests

@@ -1,14 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text.RegularExpressions;
-using Example;
 using UnityEngine;
-using Xunit;
 
 namespace BeltaRa.Tests
 {
@@ -133,34 +123,16 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientsAreRefusedTheStallPieceAndUpgradeThroughTheServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            string example = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-            var lines = new BlockingCollection<string>();
-            var server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{example}\" --server {port} --data \"{Temp("RemoveRestrictions = true")}\"")
-                { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false } };
-            server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
-            server.Start();
-            server.BeginOutputReadLine();
-            try
+            using (var server = new ChildServer(Temp("RemoveRestrictions = true")))
             {
+                // One 60 s bound for both lines.
                 var watch = Stopwatch.StartNew();
-                string Await(string pattern)
-                {
-                    while (lines.TryTake(out string line, TimeSpan.FromSeconds(Math.Max(0, 60 - watch.Elapsed.TotalSeconds))))
-                    {
-                        if (Regex.IsMatch(line, pattern)) return line;
-                    }
-                    throw new TimeoutException("The server did not print " + pattern);
-                }
-                Await("^Ready: dedicated server");
-                server.StandardInput.WriteLine("devcommands");
-                server.StandardInput.WriteLine("setkey defeated_eikthyr");
-                server.StandardInput.WriteLine("yamm_find_merchants");
-                Match site = Regex.Match(Await("^Woodland Merchant: goto"), @"goto (\S+ \S+)");
-                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + port, "--data", Temp() }, TextWriter.Null))
+                server.Await("^Ready: dedicated server");
+                server.Send("devcommands");
+                server.Send("setkey defeated_eikthyr");
+                server.Send("yamm_find_merchants");
+                Match site = Regex.Match(server.Await("^Woodland Merchant: goto", 60 - watch.Elapsed.TotalSeconds), @"goto (\S+ \S+)");
+                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--data", Temp() }, TextWriter.Null))
                 {
                     Assert.Contains("Could not build", client.Run("build YAMM_Merchant_Woodland"));
                     Player.m_localPlayer.UpdateAvailablePiecesList();
@@ -181,7 +153,7 @@ namespace BeltaRa.Tests
                     client.Run("wait 0.5");
                     Assert.Contains(" remaining\n", client.Run("screen"));
                 }
-                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + port, "--admin", "--data", Temp("RemoveRestrictions = true") }, TextWriter.Null))
+                using (var client = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--admin", "--data", Temp("RemoveRestrictions = true") }, TextWriter.Null))
                 {
                     client.Run("goto " + site.Groups[1].Value);
                     Assert.Contains("All merchant upgrades reset to Tier I.", client.Run("yamm_reset_merchants") + client.Run("wait 0.5"));
@@ -198,11 +170,6 @@ namespace BeltaRa.Tests
                     Assert.Contains("MERCHANT UPGRADED", notice);
                     Assert.Contains("Woodland has reached Tier II", notice);
                 }
-            }
-            finally
-            {
-                server.Kill(true);
-                server.WaitForExit(10000);
             }
         }
     }
