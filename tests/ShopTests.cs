@@ -123,6 +123,35 @@ namespace BeltaRa.Tests
         }
 
         [Fact]
+        public void StockReservedForAClientThatNeverCommitsIsReleasedWhenTheTransactionTimesOut()
+        {
+            using (var server = new ChildServer(Temp()))
+            {
+                Match site = server.Site();
+                using (var c = new Session(new[] { "--connect", "127.0.0.1:" + server.Port, "--data", Temp() }, TextWriter.Null))
+                {
+                    c.Run($"goto {site.Groups[1].Value} {site.Groups[2].Value}");
+                    c.Run("give Coins 100");
+                    c.Run("interact Woodland_Trader");
+                    Row cone = Find(Await(c, @"Pine Cone\n\d+\. 5\n\d+\. input: ""0"" / 23\n"), "Pine Cone");
+                    c.Run($"click {cone.Input + 2}");
+                    c.Run($"click {cone.Input + 2}");
+                    c.Run("click Buy");
+                    // BUY goes out at once; the client then runs no frame for longer than the server's 30 s hold, so
+                    // its COMMIT comes too late: the server has released the stock, and the client is refunded.
+                    Engine.Roots.SelectMany(r => r.GetComponentsInChildren<Button>())
+                        .First(b => b.isActiveAndEnabled && b.GetComponentsInChildren<Text>().Any(t => t.text == "Confirm")).onClick.Invoke();
+                    System.Threading.Thread.Sleep(32000);
+                    Await(c, @"Coins 100\n", "inventory");
+                    Assert.DoesNotContain("PineCone", c.Run("inventory"));
+                    c.Run("key Escape");
+                    c.Run("interact Woodland_Trader");
+                    Await(c, @"Pine Cone\n\d+\. 5\n\d+\. input: ""0"" / 23\n");
+                }
+            }
+        }
+
+        [Fact]
         public void ThrivingMerchantsSalesMoveItsMarketAtTheScheduledRefresh()
         {
             string data = Temp();
