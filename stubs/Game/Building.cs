@@ -36,6 +36,7 @@ public class Piece : MonoBehaviour
         Max
     }
 
+    [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;

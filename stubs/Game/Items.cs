@@ -36,6 +36,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Fish = 21
         }
 
+        [Serializable]
         public class SharedData
         {
             public ItemType m_itemType = ItemType.Material;

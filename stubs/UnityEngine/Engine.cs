@@ -312,6 +312,8 @@ namespace UnityEngine
 
     internal static class Cloner
     {
+        // As Unity's Instantiate: a field whose value is not serialized (a delegate, an event, a plain class
+        // without [Serializable]) keeps the clone's own value.
         private static readonly object Keep = new object();
 
         internal static Object Clone(Object original, Transform parent, bool worldPositionStays, bool pose = false, Vector3 position = default, Quaternion rotation = default)
@@ -458,7 +460,7 @@ namespace UnityEngine
                 CopyFields(value, copy, map, seen);
                 return copy;
             }
-            return value;
+            return Keep;
         }
     }
 
