@@ -125,10 +125,10 @@ namespace BeltaRa.Tests
         [Fact]
         public void MailboxDepositIsReviewedBeforeTheItemsGo()
         {
-            // J15 through a mailbox: Woodland at tier 2 takes mail orders; its stall is placed once visited.
+            // J15 through a mailbox: Woodland at the mail tier takes mail orders; its stall is placed once visited.
             string data = Temp();
             new Session(new[] { "--data", data }, TextWriter.Null).Quit();
-            SetLevel(data, "Woodland", 2);
+            SetLevel(data, "Woodland", Tuning.Progression.MailTier);
             using (var s = new Session(new[] { "--data", data }, TextWriter.Null))
             {
                 s.Run("goto Woodland");

@@ -3,27 +3,35 @@ using UnityEngine;
 namespace BeltaRa.Tests
 {
     // A hosted world where the Woodland merchant reached the mail tier (test mode, contributions and an instant
-    // upgrade through the Development page, then test mode off) and a mailbox was built beside it.
+    // upgrade through the Development page, tier by tier, then test mode off) and a mailbox was built beside it.
     public sealed class MailWorld : IDisposable
     {
-        // Reaches the mail tier, as an admin does in test mode; the lines end back beside the Woodland stall.
-        internal static readonly string[] Upgrade =
+        // That many upgrades, as an admin does in test mode; the lines end back beside the Woodland stall.
+        internal static string[] Upgrades(int count) => Enumerable.Repeat(new[]
         {
-            "devcommands", "debugmode", "interact Woodland Development", "click Adjust Contributions", "click Add All",
-            "click Confirm", "wait 1", "click Upgrade", "click Confirm", "wait 1", "key Escape", "debugmode",
-        };
+            "interact Woodland Development", "click Adjust Contributions", "click Add All", "click Confirm", "wait 1",
+            "click Upgrade", "click Confirm", "wait 1", "key Escape",
+        }, count).SelectMany(lines => lines).ToArray();
+
+        // From Tier I to the mail tier.
+        internal static readonly string[] Upgrade = new[] { "devcommands", "debugmode" }
+            .Concat(Upgrades(Tuning.Progression.MailTier - 1)).Append("debugmode").ToArray();
 
         private readonly string _data = Path.Combine(Path.GetTempPath(), "beltara-mail-" + Guid.NewGuid().ToString("N"));
         internal readonly Session Session;
-        internal readonly string Locked, Built;
+        internal readonly string Locked, Development, Built;
         internal readonly int WoodBefore, WoodAfter;
 
         public MailWorld()
         {
             Session = new Session(new[] { "--data", _data }, TextWriter.Null);
-            Run("yamm_find_merchants", "goto Woodland", "goto -1289 -1450", "give Wood 20", "give Bronze 5");
-            Locked = Run("build YAMM_Mailbox");
-            Run(Upgrade);
+            Run("yamm_find_merchants", "goto Woodland", "devcommands", "debugmode");
+            Run(Upgrades(Tuning.Progression.MailTier - 2));
+            // One tier below the mail tier, out of test mode.
+            Locked = Run("debugmode", "goto -1289 -1450", "give Wood 20", "give Bronze 5", "build YAMM_Mailbox");
+            Development = Run("interact Woodland Development", "screen", "key Escape", "debugmode");
+            Run(Upgrades(1));
+            Run("debugmode");
             WoodBefore = Count("Wood");
             Built = Run("goto -1289 -1450", "build YAMM_Mailbox");
             WoodAfter = Count("Wood");
@@ -78,6 +86,7 @@ namespace BeltaRa.Tests
         public void MailboxPieceIsLockedUntilTheMailTierThenCostsItsMaterials()
         {
             Assert.Contains("Could not build YAMM_Mailbox", _w.Locked);
+            Assert.Matches(@"\. Unlocked\n\d+\. Mail Orders\n", _w.Development);
             Assert.Contains("Built YAMM_Mailbox", _w.Built);
             Assert.Equal(Tuning.Mail.Materials.First(m => m.Prefab == "Wood").Amount, _w.WoodBefore - _w.WoodAfter);
         }
