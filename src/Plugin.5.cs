@@ -259,7 +259,7 @@ namespace BeltaRa
             Transform rows = AddScroll(window, new Rect(20, 65, 440, listHeight), Math.Max(listHeight, removals.Length * 40f), "mail_discard");
             for (int loop = 0; loop < removals.Length; loop++) AddItemRow(rows, new Rect(0, loop * 40, 415, 36), removals[loop].Prefab, ItemLabel(removals[loop].Prefab), removals[loop].Amount.ToString(), false, 7, 9, false);
             UI.AddText(window, new Rect(20, 69 + listHeight, 440, 32), "These items will be permanently lost.", 16, false, UI.NativeSecondaryText, TextAnchor.MiddleCenter);
-            // ToDictionary throws if VisibleMail returns the same prefab twice.
+            // VisibleMail has one row per prefab (ReadyMailGroups), so the keys are unique.
             Dictionary<string, int> current = VisibleMail().ToDictionary(item => item.Prefab, item => item.Amount, StringComparer.Ordinal);
             // Discard stays enabled only while every listed item is still in the mailbox with
             // exactly the same amount. If the mail changed since selection, the button is
