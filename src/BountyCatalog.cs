@@ -41,7 +41,7 @@ namespace BeltaRa
         /// 1 to 7 appear in no band.
         /// </summary>
         private static readonly Dictionary<string, Commodity[][]> TierLists = Commodities
-            .GroupBy(x => x.Merchant).ToDictionary(group => group.Key, group => Enumerable.Range(1, 7)
+            .GroupBy(x => x.Merchant).ToDictionary(group => group.Key, group => Enumerable.Range(1, Progression.MaximumTier)
                 .Select(tier => group.Where(x => x.UnlockTier == tier).ToArray()).ToArray());
 
         internal static IEnumerable<string> MarketPrefabs(EconomyState state)
@@ -59,7 +59,7 @@ namespace BeltaRa
         {
             // Clamps to 1..7 and to the highest unlocked tier. Example: level 9 with tier 5
             // unlocked gives 5, and level 0 gives 1.
-            return Math.Max(1, Math.Min(7, Math.Min(level, Plugin.HighestUnlockedTier(restrictionsRemoved))));
+            return Math.Max(1, Math.Min(Progression.MaximumTier, Math.Min(level, Plugin.HighestUnlockedTier(restrictionsRemoved))));
         }
 
         internal static AssignedContract GenerateBounty(EconomyState state, string merchant, long player, int tier, bool forceGrand = false)
@@ -423,10 +423,10 @@ namespace BeltaRa
             // Moves linearly from the base quantity at the unlock tier to the max-tier quantity at
             // tier 7. Example: unlock 3, base 10, max 50 at merchant tier 5 gives 10 + 40·2/4 =
             // 30. Below the unlock tier it stays at the base.
-            int numerator = Math.Max(0, Math.Min(7, merchantTier) - entry.UnlockTier);
-            int denominator = Math.Max(1, 7 - entry.UnlockTier);
+            int numerator = Math.Max(0, Math.Min(Progression.MaximumTier, merchantTier) - entry.UnlockTier);
+            int denominator = Math.Max(1, Progression.MaximumTier - entry.UnlockTier);
             long range = (long)entry.MaxTierQuantity - entry.BaseQuantity;
-            int raw = entry.UnlockTier == 7 ? entry.BaseQuantity : entry.BaseQuantity + (int)Math.Round(range * (double)numerator / denominator, MidpointRounding.AwayFromZero);
+            int raw = entry.UnlockTier == Progression.MaximumTier ? entry.BaseQuantity : entry.BaseQuantity + (int)Math.Round(range * (double)numerator / denominator, MidpointRounding.AwayFromZero);
             return Math.Max(1, Math.Min(MaximumBountyQuantity, raw));
         }
 

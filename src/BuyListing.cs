@@ -122,9 +122,9 @@ namespace BeltaRa
             SetPrefabOverride(prefabOverride);
             // Clamps server values: a tier of 12 becomes 7, a price of 0 becomes 1, and stock is
             // kept between 0 and 10000. Stock 0 hides the listing in Eligible.
-            UnlockTier = Math.Max(1, Math.Min(7, tier));
-            BaseUnitPrice = Math.Max(1, Math.Min(1000000, price));
-            BaseStock = Math.Max(0, Math.Min(10000, stock));
+            UnlockTier = Math.Max(1, Math.Min(Progression.MaximumTier, tier));
+            BaseUnitPrice = Math.Max(1, Math.Min(ShopLimits.MaximumUnitPrice, price));
+            BaseStock = Math.Max(0, Math.Min(ShopLimits.MaximumBaseStock, stock));
         }
 
         internal void WriteSnapshot(ZPackage packet)

@@ -376,23 +376,23 @@ namespace BeltaRa
             out OwnedMerchantContribution owned, out Contribution stock)
         {
             owned = null;
-            if (merchant.Level >= 7 || merchant.ConstructionEndsUtcTicks != 0L)
+            if (merchant.Level >= Progression.MaximumTier || merchant.ConstructionEndsUtcTicks != 0L)
             {
                 stock = null;
                 return 0;
             }
             stock = merchant.Contributions.FirstOrDefault(x => x.Prefab == prefab);
             if (stock == null) return 0;
-            int unowned = 0;
+            int ownedTotal = 0;
             foreach (var entry in _ownedContributions.Matches(
                 (merchant.Id, merchant.Level, prefab)))
             {
                 if (entry.Player == player) owned = entry;
-                if (includeUnowned) unowned = checked(unowned + entry.Amount);
+                if (includeUnowned) ownedTotal = checked(ownedTotal + entry.Amount);
             }
             int mine = owned?.Amount ?? 0;
             return Math.Min(stock.Amount,
-                mine + (includeUnowned ? Math.Max(0, stock.Amount - unowned) : 0));
+                mine + (includeUnowned ? Math.Max(0, stock.Amount - ownedTotal) : 0));
         }
         internal WithdrawalResult Withdraw(MerchantState merchant,
             long player, string prefab, int quantity, bool includeUnowned)
@@ -499,7 +499,7 @@ namespace BeltaRa
             }
             foreach (var merchant in _merchants.Values)
             {
-                merchant.Level = Math.Max(1, Math.Min(7, merchant.Level));
+                merchant.Level = Math.Max(1, Math.Min(Progression.MaximumTier, merchant.Level));
             }
         }
 
@@ -548,7 +548,7 @@ namespace BeltaRa
                 {
                     int previous = merchant.Level;
                     merchant.Level = Math.Max(merchant.Level,
-                        Math.Min(7, merchant.ConstructionTargetLevel));
+                        Math.Min(Progression.MaximumTier, merchant.ConstructionTargetLevel));
                     // On first reaching grand bounties, the next grand commission is guaranteed
                     // unless an unexpired grand assignment already exists for this merchant.
                     if (!Tuning.Progression.HasGrandBounties(previous)
@@ -1037,8 +1037,7 @@ namespace BeltaRa
         internal void RecordShopSale(string merchant, string prefab, int amount)
         {
             if (amount <= 0 || !MarketEnabled(merchant)) return;
-            CommodityMarketEntry entry = EnsureMarketEntry(prefab);
-            entry.Sold += amount;
+            EnsureMarketEntry(prefab).Sold += amount;
         }
 
         /// <summary>
@@ -1449,8 +1448,7 @@ namespace BeltaRa
                     BuyListing selected = eligible[index];
                     eligible[index] = eligible[eligible.Count - 1];
                     eligible.RemoveAt(eligible.Count - 1);
-                    MerchantStockEntry entry = Restock(selected);
-                    entry.PremiumOffered = true;
+                    Restock(selected).PremiumOffered = true;
                 }
             }
             // Wraps to 1 because 0 means premium offers were never rotated in EnsurePremiumOffers.

@@ -27,7 +27,7 @@ namespace BeltaRa
         private static RewardItemSpec[] MakeBaseRewards(int tier, bool grand, Random rng)
         {
             // The tier is clamped to 1–7 before indexing ByTier.
-            int clamped = Math.Max(1, Math.Min(7, tier));
+            int clamped = Math.Max(1, Math.Min(Progression.MaximumTier, tier));
             Tuning.EpicLootTier row = Tuning.EpicLoot.ByTier[clamped];
             Tuning.EpicLootAmounts amounts = grand ? row.Grand : row.Standard;
             int[] quantities = { amounts.Dust, amounts.Essence, amounts.Reagent, amounts.Shard, amounts.Runestone };

@@ -13,7 +13,7 @@ namespace BeltaRa
         {
             string[] available = Tuning.Jewelcrafting.Gems.Where(Compatibility.Registered).ToArray();
             if (available.Length == 0) return Array.Empty<RewardItemSpec>();
-            Tuning.GemTier row = Tuning.Jewelcrafting.ByTier[Math.Max(1, Math.Min(7, tier))];
+            Tuning.GemTier row = Tuning.Jewelcrafting.ByTier[Math.Max(1, Math.Min(Progression.MaximumTier, tier))];
             int count = grand ? row.Grand : row.Standard;
             var quantities = new System.Collections.Generic.Dictionary<string, int>(StringComparer.Ordinal);
             for (int i = 0; i < count; i++)

@@ -141,11 +141,10 @@ internal static class MailLocations
     {
         mailbox = Vector3.zero;
         if (!EnsureIndex()) return false;
-        // radius is compared with squared distance, so 25 admits mailboxes up to 5 m away.
-        float radius = 25f; bool found = false;
-        Search(MailboxHash, position, ref mailbox, ref radius, ref found);
+        float bestDistanceSquared = MerchantAccess.InteractionRangeSquared; bool found = false;
+        Search(MailboxHash, position, ref mailbox, ref bestDistanceSquared, ref found);
         // On a miss, a rate-limited rebuild catches ZDOs that the patches did not see.
-        if (!found && EnsureIndex(true)) Search(MailboxHash, position, ref mailbox, ref radius, ref found);
+        if (!found && EnsureIndex(true)) Search(MailboxHash, position, ref mailbox, ref bestDistanceSquared, ref found);
         return found;
     }
 
@@ -191,12 +190,10 @@ internal static class MailLocations
             var zdo = _manager.GetZDO(id);
             return zdo == null || !zdo.IsValid() || zdo.GetPrefab() != hash;
         });
-        // 30 m squared.
-        const float radius2 = 900f;
         foreach (var id in ids)
         {
             var zdo = _manager.GetZDO(id);
-            if ((zdo.GetPosition() - position).sqrMagnitude > radius2) continue;
+            if ((zdo.GetPosition() - position).sqrMagnitude > MerchantAccess.SiteRangeSquared) continue;
             var prefab = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(zdo);
             var stall = prefab == null ? null : prefab.GetComponent<MerchantStallController>();
             // A loaded stall measures its own terminal. Otherwise the position comes from the ZDO

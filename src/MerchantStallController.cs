@@ -63,10 +63,10 @@ public sealed class MerchantStallController : MonoBehaviour
 
         var merchant = Plugin.State.FindMerchant(MerchantId);
         // Levels outside 1..7 are clamped before choosing a blueprint.
-        int saved = Mathf.Clamp(merchant.Level, 1, 7);
+        int saved = Mathf.Clamp(merchant.Level, 1, Progression.MaximumTier);
         if (merchant.ConstructionEndsUtcTicks > 0 && merchant.ConstructionTargetLevel > saved)
         {
-            int incoming = Mathf.Clamp(merchant.ConstructionTargetLevel, 1, 7);
+            int incoming = Mathf.Clamp(merchant.ConstructionTargetLevel, 1, Progression.MaximumTier);
             string construction = StallBlueprints.ForState(MerchantId, incoming);
             if (StallBlueprints.Resolve(construction) != null)
             {
@@ -196,8 +196,8 @@ public sealed class MerchantStallController : MonoBehaviour
         {
             WarnOnce($"No development station marker for automatic elevation in {file}");
         }
-        float elevation2 = layout.AutomaticElevation;
-        float total = elevation2 + elevation;
+        float automaticElevation = layout.AutomaticElevation;
+        float total = automaticElevation + elevation;
         var root = new GameObject("StallBlueprint_" + Path.GetFileNameWithoutExtension(path));
         // Built inactive so the instantiated children stay dormant until the stall is complete.
         root.SetActive(false);
@@ -307,7 +307,7 @@ public sealed class MerchantStallController : MonoBehaviour
         _blueprintStamp += tag;
         if (state == 0) _blueprintStamp += ":centered";
         _correction = elevation;
-        AutomaticElevation = elevation2;
+        AutomaticElevation = automaticElevation;
         // Lets the next owner check reconcile at once, after any first-ownership delay.
         _nextFunctionCheck = 0;
         // Reset before applying markers, so a terminal with no marker in the new layout returns to
@@ -381,8 +381,7 @@ public sealed class MerchantStallController : MonoBehaviour
         {
             if (terminal != null && terminal.Upgrade == development && terminal.gameObject.activeInHierarchy)
             {
-                // 25 is 5 squared: within 5 units.
-                if ((terminal.transform.position - position).sqrMagnitude <= 25f)
+                if ((terminal.transform.position - position).sqrMagnitude <= MerchantAccess.InteractionRangeSquared)
                 {
                     return true;
                 }

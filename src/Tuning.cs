@@ -315,8 +315,8 @@ namespace BeltaRa
 
             // A BaseStock of 0 means the Monstrum item is not sold. Only stocked items go through
             // ShopLimits.Valid and take part in the shop uniqueness test below.
-            if (Monstrum.Items.Any(item => item.BaseStock < 0 || item.BaseStock > 10000
-                || item.BaseUnitPrice < 0 || item.BaseUnitPrice > 1000000
+            if (Monstrum.Items.Any(item => item.BaseStock < 0 || item.BaseStock > ShopLimits.MaximumBaseStock
+                || item.BaseUnitPrice < 0 || item.BaseUnitPrice > ShopLimits.MaximumUnitPrice
                 || (item.BaseStock > 0 && !ShopLimits.Valid(item.BaseUnitPrice, item.BaseStock))))
             {
                 throw new FormatException("Tuning: invalid Monstrum values.");

@@ -72,7 +72,7 @@ namespace MelteRo
                 // Searching from index 1 keeps every width above zero, so Accept never divides by
                 // zero. A ray with no acceptable index gets the full maximum and is later counted
                 // unresolved.
-                widths[i] = FindWidth(ray, center.y, gradient, spacing, 1) * spacing;
+                widths[i] = FindWidthIndex(ray, center.y, gradient, spacing, 1) * spacing;
             }
             // Smooth the demanded widths across neighbouring rays, then re-check each ray from
             // its smoothed width and widen it further where that width is still not acceptable.
@@ -85,7 +85,7 @@ namespace MelteRo
                     // The tolerance stops a width like 10.00001 at spacing 2 rounding up to index
                     // 6 instead of 5.
                     int minimumIndex = Mathf.Clamp(Mathf.CeilToInt(widths[i] / spacing - RoundingTolerance), 1, steps);
-                    int required = FindWidth(rays[i], center.y, gradient, spacing, minimumIndex);
+                    int required = FindWidthIndex(rays[i], center.y, gradient, spacing, minimumIndex);
                     float requiredWidth = Mathf.Min(maximum, required * spacing);
                     // Widths only ever grow, so the loop ends once a pass widens nothing, after at
                     // most four passes.
@@ -100,7 +100,7 @@ namespace MelteRo
             for (int i = 0; i < count; i++) if (!Accept(rays[i], center.y, gradient, spacing, widths[i])) unresolved++;
             return new BlendProfile(widths, unresolved);
         }
-        static int FindWidth(float[] ray, float target, float gradient, float spacing, int start)
+        static int FindWidthIndex(float[] ray, float target, float gradient, float spacing, int start)
         {
             for (int i = start; i < ray.Length; i++)
                 if (Accept(ray, target, gradient, spacing, i * spacing)) return i;

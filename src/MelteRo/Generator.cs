@@ -316,7 +316,7 @@ namespace MelteRo
             int count = packet.ReadInt();
             // A smooth site needs between 64 and 256 widths. A site that is not smooth must have
             // none.
-            if (smooth ? count < 64 || count > 256 : count != 0) throw new InvalidDataException("Invalid blend profile length");
+            if (smooth ? count < BlendProfile.MinimumDirections || count > BlendProfile.MaximumDirections : count != 0) throw new InvalidDataException("Invalid blend profile length");
             if (!smooth) return null;
             float[] widths = new float[count];
             for (int i = 0; i < count; i++)
@@ -553,7 +553,7 @@ namespace MelteRo
                 // own package, and its count is added to the first pass's count before rewinding.
                 // For example, 400 + 150 writes 550 at position 0.
                 iterations.SetPos(0);
-                int offset = iterations.ReadInt();
+                int firstPassIterations = iterations.ReadInt();
                 var fallbackIterations = new ZPackage();
                 IEnumerator normalSource;
                 try
@@ -576,7 +576,7 @@ namespace MelteRo
 
                 fallbackIterations.SetPos(0);
                 iterations.SetPos(0);
-                iterations.Write(offset + fallbackIterations.ReadInt());
+                iterations.Write(firstPassIterations + fallbackIterations.ReadInt());
                 iterations.SetPos(0);
                 if (CountLocations(system, location) < location.m_quantity)
                     _log.LogWarning("Location placement incomplete: " + location.m_prefabName);
@@ -638,8 +638,8 @@ namespace MelteRo
             Vector3 zoneCenter = ZoneSystem.GetZonePos(zone);
             // Measures the distance from the point to a square that extends 32 units on each side
             // of the zone center. The distance is zero inside the square.
-            float dx = Mathf.Max(0f, Mathf.Abs(center.x - zoneCenter.x) - 32f);
-            float dz = Mathf.Max(0f, Mathf.Abs(center.z - zoneCenter.z) - 32f);
+            float dx = Mathf.Max(0f, Mathf.Abs(center.x - zoneCenter.x) - NaturalTerrain.ZoneHalfWidth);
+            float dz = Mathf.Max(0f, Mathf.Abs(center.z - zoneCenter.z) - NaturalTerrain.ZoneHalfWidth);
             return dx * dx + dz * dz < radius * radius;
         }
 
@@ -839,9 +839,9 @@ namespace MelteRo
                     {
                         // The blend width depends on direction. Beyond it the natural height is
                         // left untouched.
-                        float width0 = profile.Width(dx, dz); if (distance >= inner + width0) continue;
+                        float blendWidth = profile.Width(dx, dz); if (distance >= inner + blendWidth) continue;
                         // With inner 10, width 20 and distance 20, the weight input is 0.5.
-                        float weight = BlendProfile.Weight((distance - inner) / width0);
+                        float weight = BlendProfile.Weight((distance - inner) / blendWidth);
                         float blended = Mathf.Lerp(targetY, map.GetHeight(x, y), weight);
                         map.SetHeight(x, y, blended);
                     }

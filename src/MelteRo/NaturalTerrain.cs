@@ -85,7 +85,7 @@ namespace MelteRo
             // Spacing is at most 2m and the outermost grid index lands exactly on the radius;
             // radius 5 gives 3 steps of 1.667m. Radius 0 makes spacing 0, so only the centre is
             // sampled.
-            int extent = Mathf.Max(1, Mathf.CeilToInt(radius / SampleSpacing)), steps = extent;
+            int steps = Mathf.Max(1, Mathf.CeilToInt(radius / SampleSpacing));
             float spacing = radius / steps;
             for (int zi = -steps; zi <= steps; zi++)
             for (int xi = -steps; xi <= steps; xi++)
