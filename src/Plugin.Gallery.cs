@@ -88,15 +88,15 @@ public partial class Plugin : BaseUnityPlugin
         // Payment is taken before the state is changed. If persisting fails, the payment is handed
         // back, so materials are never taken without the deposit being recorded.
         TransactionPayment(new PendingMerchantTransaction { Kind = Request.DepositCommission, Items = contract.Items.Select(x => x.Prefab).ToArray(), Amounts = amounts, Free = RestrictionsRemoved },
-            out var paymentPaths, out var paymentAmounts);
-        var payment = TakePayment(paymentPaths, paymentAmounts);
+            out var paymentItems, out var paymentAmounts);
+        var payment = TakePayment(paymentItems, paymentAmounts);
         _tradeMessage = PaymentMessage(payment);
         if (payment != PaymentResult.Paid) return;
         int[] refunds = null;
         var committed = TryPersist(() => { refunds = State.AdjustDeposit(assignment, contract, amounts, Player.m_localPlayer.GetPlayerName(), RestrictionsRemoved); });
         if (!committed)
         {
-            _tradeMessage = ReturnPayment(paymentPaths, paymentAmounts);
+            _tradeMessage = ReturnPayment(paymentItems, paymentAmounts);
             return;
         }
         // Refunds returned by AdjustDeposit are indexed like contract.Items and are delivered to
@@ -125,8 +125,8 @@ public partial class Plugin : BaseUnityPlugin
         var sceneHeight = _nativeRoot != null ? _nativeRoot.GetComponent<RectTransform>().sizeDelta.y : 670f;
         var parent = root;
         // Centers the modal vertically. With a scene height of 670 and a modal height of 300, y is
-        // 185 minus MailResponseTimeout, which the non-mailbox branch adds back.
-        rect.y = (sceneHeight - rect.height) / 2 - MailResponseTimeout;
+        // 185 minus 10, which the non-mailbox branch adds back.
+        rect.y = (sceneHeight - rect.height) / 2 - 10f;
         if (!IsMailbox)
         {
             // The scrim spans the whole scene and catches raycasts, so the menu behind it cannot
@@ -138,7 +138,7 @@ public partial class Plugin : BaseUnityPlugin
             shade.raycastTarget = true;
             parent = scrim.transform;
             rect.x -= (860f - sceneWidth) / 2;
-            rect.y += MailResponseTimeout;
+            rect.y += 10f;
         }
         var modal = GUIManager.Instance.CreateWoodpanel(parent, new(.5f, .5f), new(.5f, .5f), Vector2.zero, rect.width, rect.height, false);
         modal.name = "Economy_Modal";
@@ -148,19 +148,19 @@ public partial class Plugin : BaseUnityPlugin
             title, 25, true, UI.NativeHeadingColor,
             leftAlignedTitle ? TextAnchor.MiddleLeft : TextAnchor.MiddleCenter);
         // Only centered titles get a divider.
-        if (!leftAlignedTitle) UI.AddDivider(modal.transform, 22, 53, rect.width - ContributionStride);
+        if (!leftAlignedTitle) UI.AddDivider(modal.transform, 22, 53, rect.width - 44);
         return modal.transform;
     }
     private Button NativeDialogSingleAction(Transform modal, float width, float height, System.Action action, string label = "Confirm") =>
-        AddPrimaryButton(modal, new((width - 240) / 2, height - NativeDialogBottomPadding - 40, 240, 40), label, action);
+        AddPrimaryButton(modal, new((width - 240) / 2, height - NativeDialogBottomPadding - NativeDialogButtonHeight, 240, NativeDialogButtonHeight), label, action);
     private Button NativeDialogActions(Transform modal, float width, float height, System.Action cancel, System.Action execute, bool enabled = true, string confirm = "Confirm")
     {
         // Two buttons share the width minus 60. With a width of 500, each is 220 wide and Confirm
         // starts at 260.
         var buttonWidth = (width - 60) / 2;
-        var y = height - NativeDialogBottomPadding - 40;
-        AddButton(modal, new(NativeUpgradeRightPadding, y, buttonWidth, 40), "Cancel", cancel, true, true, UI.ButtonKind.Normal);
-        return AddPrimaryButton(modal, new(40 + buttonWidth, y, buttonWidth, 40), confirm, execute, enabled);
+        var y = height - NativeDialogBottomPadding - NativeDialogButtonHeight;
+        AddButton(modal, new(NativeUpgradeRightPadding, y, buttonWidth, NativeDialogButtonHeight), "Cancel", cancel, true, true, UI.ButtonKind.Normal);
+        return AddPrimaryButton(modal, new(40 + buttonWidth, y, buttonWidth, NativeDialogButtonHeight), confirm, execute, enabled);
     }
 
     /// <summary>
@@ -431,20 +431,20 @@ public partial class Plugin : BaseUnityPlugin
                 _shopAmounts[item.Key] = quantity;
                 budget -= quantity * unit;
             }
-            var saved = SelectedCart(out var subtotal);
+            var cart = SelectedCart(out var subtotal);
             // If nothing fit the budget, the cheapest buyable item is added once so the cart is
             // not empty.
-            if (saved.Count == 0)
+            if (cart.Count == 0)
             {
                 var fallback = MerchantBuyCatalog.Eligible(_merchant, merchantState.Level, MenuState).Where(x => BuyLimit(x) > 0)
                     .OrderBy(x => MerchantBuyCatalog.DiscountedUnitPrice(x, merchantState.Level, MenuState)).FirstOrDefault();
                 if (fallback != null) _shopAmounts[fallback.Key] = 1;
-                saved = SelectedCart(out subtotal);
+                cart = SelectedCart(out subtotal);
             }
             // Coins cover the subtotal, postage and 500 more, never below 2950, clamped to the int
             // range.
             _galleryInventory["Coins"] = (int)Math.Min(int.MaxValue, Math.Max(2950L, subtotal + Postage + 500));
-            SetCartConfirmation(saved, subtotal);
+            SetCartConfirmation(cart, subtotal);
         }
         if (page == 5) OpenContributionPicker();
         if (page == 5 && _selectedUpgradeAmounts.Length > 0)
@@ -513,14 +513,14 @@ public partial class Plugin : BaseUnityPlugin
     private static GameObject NativeMarkerFace(Transform parent, Rect rect, int tier, int current, bool highlightNext)
     {
         var target = UI.AddContainer(parent, rect, false);
-        ((Graphic)target.AddComponent<Image>()).color = UI.NativeHitArea;
+        target.AddComponent<Image>().color = UI.NativeHitArea;
         var color = UI.NativeInactiveTierColor;
         if (tier == current) color = UI.NativeActiveTierColor;
         else if (tier < current) color = Color.Lerp(UI.NativeHeadingColor, UI.NativeProgressTrack, .22F);
         // The disc is drawn as current for the current tier, and for the next tier too when
         // highlightNext is set.
-        var past = tier == current || (highlightNext && tier == current + 1);
-        UI.NativeTierDisc(target.transform, new(0, 0, rect.width, rect.height), color, past);
+        var goldRim = tier == current || (highlightNext && tier == current + 1);
+        UI.NativeTierDisc(target.transform, new(0, 0, rect.width, rect.height), color, goldRim);
         return target;
     }
     private void NativeTierMarker(Transform parent, Rect rect, int tier, int current, Text hint, bool highlightNext = false) =>
@@ -543,7 +543,7 @@ public partial class Plugin : BaseUnityPlugin
         var priceLabel = layout == CoinAmountLayout.Price;
         var totalLabel = layout == CoinAmountLayout.Total;
         if (!priceLabel) UI.AddFill(row, new(0, 0, rect.width, rect.height), UI.NativeRowColor);
-        var coinSize = priceLabel ? NativeDialogContentGap : NativeUpgradeRightPadding;
+        var coinSize = priceLabel ? 14f : 20f;
         var iconX = priceLabel ? rect.width - 18 : 8;
         var labelX = priceLabel ? 4 : 34;
         var labelWidth = priceLabel ? rect.width - 26 : rect.width - labelX - 6;

@@ -138,7 +138,7 @@ namespace BeltaRa;
 				Transform card = UI.AddContainer(root, new Rect(18f + i * 209f, 585f, 197f, 66f), true).transform;
 				// Only the Bounties card (index 1, empty icon name) uses the journal sprite. The
 				// text starts at 52 when an icon was added, otherwise at 12.
-				float x = i == 1 ? NativeTextJournalIcon(card, new Rect(11f, NativeDialogContentGap, 36f, 36f)) != null ? 52f : 12f : UI.AddIcon(card, new Rect(11f, NativeDialogContentGap, 36f, 36f), icons[i]) != null ? 52f : 12f;
+				float x = i == 1 ? NativeTextJournalIcon(card, new Rect(11f, 14f, 36f, 36f)) != null ? 52f : 12f : UI.AddIcon(card, new Rect(11f, 14f, 36f, 36f), icons[i]) != null ? 52f : 12f;
 				UI.AddText(card, new Rect(x, 7f, 184f - x, 20f), cards[i], 14, false, Color.white, TextAnchor.MiddleLeft);
 				UI.AddText(card, new Rect(x, 29f, 184f - x, 26f), totals[i].ToString("N0"), 18, false, Color.white, TextAnchor.MiddleLeft);
 			}

@@ -28,7 +28,7 @@ namespace BeltaRa {
             long now = DateTime.UtcNow.Ticks;
             var available = ReadyMailGroups(PlayerMail(player), now).Where(group =>
                 requested.ContainsKey(group.Key))
-                .ToDictionary(group => group.Key, group => (long)group.Sum(item => (long)item.Amount),
+                .ToDictionary(group => group.Key, group => group.Sum(item => (long)item.Amount),
                 StringComparer.Ordinal);
             if (requested.Any(pair => !available.TryGetValue(pair.Key, out long count) || pair.Value > count))
                 return false;
@@ -39,7 +39,7 @@ namespace BeltaRa {
             bool all = string.IsNullOrEmpty(selected);
             string[] parts = all ? Array.Empty<string>() : selected.Split('|');
             if (parts.Length > 2400 ||
-                parts.Any(name => string.IsNullOrEmpty(name) || name.Length > MaximumParcels)) return false;
+                parts.Any(name => string.IsNullOrEmpty(name) || name.Length > 100)) return false;
             var selection = new HashSet<string>(parts, StringComparer.Ordinal);
             claim = State.Claim(player, null);
             // An open claim is reused, so a retried request gets the same Id. It succeeds only if
@@ -73,7 +73,7 @@ namespace BeltaRa {
             if (claim == null || delivered == null || delivered.Length != claim.Items.Count) return false;
             long now = DateTime.UtcNow.Ticks;
             var available = ReadyMailGroups(PlayerMail(player), now).ToDictionary(
-                group => group.Key, group => (long)group.Sum(item => (long)item.Amount), StringComparer.Ordinal);
+                group => group.Key, group => group.Sum(item => (long)item.Amount), StringComparer.Ordinal);
             var totals = new Dictionary<string, int>(StringComparer.Ordinal);
             for (int i = 0; i < delivered.Length; i++) {
                 MailItem item = claim.Items[i];

@@ -16,12 +16,11 @@ namespace BeltaRa
             bool commodity = headings.Length == 1;
             entries = RankLeaderboard(entries, commodity);
             float width = rect.width - 17f;
-            float player = 62f;
-            // Despite the names, player is the width of the Rank column and rankSlot is the width
-            // of the name column. In commodity mode the name column takes what is left, so numeric
-            // always comes out at 154.
-            float rankSlot = commodity ? width - 102f - 114f : 145f;
-            float fixedColumns = player + rankSlot;
+            float rankWidth = 62f;
+            // In commodity mode the name column takes what is left, so numeric always comes out
+            // at 154.
+            float nameWidth = commodity ? width - 102f - 114f : 145f;
+            float fixedColumns = rankWidth + nameWidth;
             float favourite = commodity ? 0 : 194f;
             // Example: rect.width 817 gives width 800; with 62 + 145 fixed and 194 for favourite,
             // numeric is (800 - 207 - 194) / 4 = 99.75. The -11, -11, +15, +7 tweaks cancel out,
@@ -31,7 +30,7 @@ namespace BeltaRa
             // columns holds the left edge of each data column. With the numbers above they are
             // 207, 295.75, 384.5, 499.25 and 606, so favourite spans 606 to 800.
             float[] columns = new float[slots.Length]; columns[0] = fixedColumns; for (int i = 1; i < columns.Length; i++) columns[i] = columns[i - 1] + slots[i - 1];
-            Color withoutTextAlpha = UI.NativeGridLine;
+            Color gridLineColor = UI.NativeGridLine;
             List<Action> headers = new List<Action>(); Dictionary<LeaderboardRow, Transform> rowObjects = new Dictionary<LeaderboardRow, Transform>(); Dictionary<LeaderboardRow, Text> rankLabels = new Dictionary<LeaderboardRow, Text>();
             Action<Rect, string, LeaderMetric> heading = (box, text, metric) =>
             {
@@ -40,22 +39,22 @@ namespace BeltaRa
                 Action<bool, bool> restyle = NativeLeaderboardAction(list, box, text, () => { SelectLeaderboardMetric(metric); _nativeDirty = true; });
                 headers.Add(() => restyle(_leaderMetric == metric, _leaderSortDescending));
             };
-            heading(new Rect(4, 5, player - 6f, 32f), "Rank", LeaderMetric.Rank); heading(new Rect(player + 9f, 5, rankSlot - 14f, 32f), "Player", LeaderMetric.Player);
+            heading(new Rect(4, 5, rankWidth - 6f, 32f), "Rank", LeaderMetric.Rank); heading(new Rect(rankWidth + 9f, 5, nameWidth - 14f, 32f), "Player", LeaderMetric.Player);
             for (int i = 0; i < headings.Length; i++) { LeaderMetric metric = metrics[i]; heading(metric == LeaderMetric.Favourite ? new Rect(columns[i] + 5, 5, favourite - 10f, 32f) : new Rect(columns[i], 5, slots[i] - 5f, 32f), headings[i], metric); }
-            UI.AddFill(list, new Rect(3, 39, width - 6, 1), withoutTextAlpha); UI.AddFill(list, new Rect(player, 4, 1, 37), withoutTextAlpha); UI.AddFill(list, new Rect(fixedColumns, 4, 1, 37), withoutTextAlpha);
-            for (int i = 1; i < headings.Length; i++) UI.AddFill(list, new Rect(columns[i], 4, 1, 37), withoutTextAlpha);
+            UI.AddFill(list, new Rect(3, 39, width - 6, 1), gridLineColor); UI.AddFill(list, new Rect(rankWidth, 4, 1, 37), gridLineColor); UI.AddFill(list, new Rect(fixedColumns, 4, 1, 37), gridLineColor);
+            for (int i = 1; i < headings.Length; i++) UI.AddFill(list, new Rect(columns[i], 4, 1, 37), gridLineColor);
             // Content is at least the viewport height so the grid lines reach the bottom even with
             // few rows. Rows sit 35 apart with 4 of padding.
-            float visibleRows = Mathf.Max(rect.height - 47f, entries.Length * 35f + 4f);
-            Transform viewport = AddScroll(list, new Rect(4f, 41f, rect.width - 8f, rect.height - 47f), visibleRows, scrollId, true, ScrollStyle.Ranking);
+            float contentHeight = Mathf.Max(rect.height - 47f, entries.Length * 35f + 4f);
+            Transform viewport = AddScroll(list, new Rect(4f, 41f, rect.width - 8f, rect.height - 47f), contentHeight, scrollId, true, ScrollStyle.Ranking);
             // The viewport starts at x = 4, so lines inside it shift left by 4 to meet the header
             // lines.
-            UI.AddFill(viewport, new Rect(player - 4, 0, 1, visibleRows), withoutTextAlpha); UI.AddFill(viewport, new Rect(fixedColumns - 4, 0, 1, visibleRows), withoutTextAlpha);
-            for (int i = 1; i < headings.Length; i++) UI.AddFill(viewport, new Rect(columns[i] - 4, 0, 1, visibleRows), withoutTextAlpha);
-            for (float y = ShopRowHeight; y < visibleRows; y += 35f) UI.AddFill(viewport, new Rect(0, y, width - 7, 1), withoutTextAlpha);
-            // maxima holds each column's total over all rows, not its largest value. It is passed
-            // to LeaderValue together with _leaderPercent.
-            long[] maxima = commodity ? new[] { entries.Sum(e => e.Selected) } : new[] { entries.Sum(e => e.Coins), entries.Sum(e => e.Items), entries.Sum(e => e.Trades), entries.Sum(e => e.Upgrades) };
+            UI.AddFill(viewport, new Rect(rankWidth - 4, 0, 1, contentHeight), gridLineColor); UI.AddFill(viewport, new Rect(fixedColumns - 4, 0, 1, contentHeight), gridLineColor);
+            for (int i = 1; i < headings.Length; i++) UI.AddFill(viewport, new Rect(columns[i] - 4, 0, 1, contentHeight), gridLineColor);
+            for (float y = 36f; y < contentHeight; y += 35f) UI.AddFill(viewport, new Rect(0, y, width - 7, 1), gridLineColor);
+            // totals holds each column's total over all rows. It is passed to LeaderValue together
+            // with _leaderPercent.
+            long[] totals = commodity ? new[] { entries.Sum(e => e.Selected) } : new[] { entries.Sum(e => e.Coins), entries.Sum(e => e.Items), entries.Sum(e => e.Trades), entries.Sum(e => e.Upgrades) };
             for (int loop = 0; loop < entries.Length; loop++)
             {
                 LeaderboardRow entry = entries[loop];
@@ -63,11 +62,11 @@ namespace BeltaRa
                 UI.AddFill(row, new Rect(0, 0, width - 4f, 33f), UI.NativeWithAlpha(UI.NativeRowColor, 0.26f));
                 // Add throws if the same row appears twice in entries.
                 rowObjects.Add(entry, row);
-                rankLabels.Add(entry, UI.AddText(row, new Rect(7, 0, player - 11f, 33f), LeaderRank(loop, entries.Length), 16, false, Color.white, TextAnchor.MiddleCenter));
-                UI.AddText(row, new Rect(player + 6f, 0, rankSlot - 14f, 33f), entry.Name, 16, false, null, TextAnchor.MiddleLeft);
+                rankLabels.Add(entry, UI.AddText(row, new Rect(7, 0, rankWidth - 11f, 33f), LeaderRank(loop, entries.Length), 16, false, Color.white, TextAnchor.MiddleCenter));
+                UI.AddText(row, new Rect(rankWidth + 6f, 0, nameWidth - 14f, 33f), entry.Name, 16, false, null, TextAnchor.MiddleLeft);
                 long[] values = commodity ? new[] { entry.Selected } : new[] { entry.Coins, entry.Items, entry.Trades, entry.Upgrades };
                 for (int i = 0; i < values.Length; i++)
-                    UI.AddText(row, new Rect(columns[i] - 4, 0, slots[i] - 5f, 33f), LeaderValue(values[i], maxima[i], _leaderPercent), 16, false, Color.white, TextAnchor.MiddleRight);
+                    UI.AddText(row, new Rect(columns[i] - 4, 0, slots[i] - 5f, 33f), LeaderValue(values[i], totals[i], _leaderPercent), 16, false, Color.white, TextAnchor.MiddleRight);
                 if (!commodity)
                 {
                     // The name text shifts right by 25 only when an icon was actually added.
@@ -222,14 +221,14 @@ namespace BeltaRa
             // the actions.
             float actionsY = 463f, listHeight = actionsY - 65f - (string.IsNullOrEmpty(message) ? 12f : 46f);
             Transform rows = AddScroll(window, new Rect(20, 65, 600, listHeight), Math.Max(listHeight, stock.Length * 42f), "mail_inbox");
-            float columns = 591f;
+            float rowWidth = 591f;
             for (int loop = 0; loop < stock.Length; loop++)
             {
                 MailItem item = stock[loop];
                 bool registered = Compatibility.Registered(item.Prefab);
                 bool selected = selection.Contains(item.Prefab);
-                Transform row = AddItemRow(rows, new Rect(0, loop * 42, columns, 38), item.Prefab, ItemLabel(item.Prefab) + (registered ? "" : " (Unavailable)"), item.Amount.ToString(), false, 7, 41, false); Image image = row.GetComponent<Image>(); image.raycastTarget = true;
-                Rect boxRect = new Rect(columns - 30, 8.5f, 21, 21);
+                Transform row = AddItemRow(rows, new Rect(0, loop * 42, rowWidth, 38), item.Prefab, ItemLabel(item.Prefab) + (registered ? "" : " (Unavailable)"), item.Amount.ToString(), false, 7, 41, false); Image image = row.GetComponent<Image>(); image.raycastTarget = true;
+                Rect boxRect = new Rect(rowWidth - 30, 8.5f, 21, 21);
                 UI.NativeTierDisc(row, boxRect, UI.NativeInactiveTierColor, false);
                 Graphic checkedBox = UI.NativeTierDisc(row, boxRect, UI.NativeActiveTierColor, true);
                 // SetIsOnWithoutNotify restores the state without firing the listener during the
@@ -237,7 +236,7 @@ namespace BeltaRa
                 Toggle control = row.gameObject.AddComponent<Toggle>(); control.targetGraphic = image; control.transition = Selectable.Transition.None; control.toggleTransition = Toggle.ToggleTransition.None; control.graphic = checkedBox; control.SetIsOnWithoutNotify(selected); control.interactable = idle && registered && !GalleryActive; UnityEngine.UI.Navigation rowNavigation = control.navigation; rowNavigation.mode = UnityEngine.UI.Navigation.Mode.None; control.navigation = rowNavigation;
                 control.onValueChanged.AddListener(value => { if (value) selection.Add(item.Prefab); else selection.Remove(item.Prefab); _nativeDirty = true; });
             }
-            if (stock.Length == 0) UI.AddText(rows, new Rect(0, 0, columns, 40), "No arrived items.", 17, false, UI.NativeSecondaryText, TextAnchor.MiddleCenter);
+            if (stock.Length == 0) UI.AddText(rows, new Rect(0, 0, rowWidth, 40), "No arrived items.", 17, false, UI.NativeSecondaryText, TextAnchor.MiddleCenter);
             if (!string.IsNullOrEmpty(message)) UI.AddText(window, new Rect(20f, actionsY - 39f, 600f, 32), message, 14, false, UI.NativeSecondaryText, TextAnchor.MiddleCenter);
             AddPrimaryButton(window, new Rect(20, actionsY, 600, 40), "Collect", CollectSelected, idle && available.Any(item => selection.Contains(item.Prefab)), false);
         }

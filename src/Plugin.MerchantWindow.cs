@@ -372,7 +372,7 @@ namespace BeltaRa {
             float rowsHeight=Mathf.Clamp(rowCount*ShopRowHeight+4f,68f,450f),rowsY=68.5f,height=rowsY+rowsHeight+NativeDialogFooterHeight;
             var modal=AddModal(root,title,new Rect(235f,0f,ConfirmationWidth,height));
             var rows=AddScroll(modal,new Rect(NativeUpgradeRightPadding,rowsY,ConfirmationContentWidth,rowsHeight),
-                rowCount*36+4,"accounting_"+title);
+                rowCount*ShopRowHeight+4f,"accounting_"+title);
             for(int i=0;i<entries.Length;i++){var pair=entries[i];
                 var delta=NorroLor.UI.NativeSignedQuantity(pair.Value,true,"N0");
                 // Rows after the coin rows shift down by one to leave room for postage. With one
@@ -392,8 +392,8 @@ namespace BeltaRa {
             return NativeDialogActions(modal,ConfirmationWidth,height,cancel,execute,enabled&&(!addPostage||CanPayPostage!=false),"Confirm");
         }
         static void NativeConfirmationItem(Transform rows,int index,string prefab,string valueText,bool upgrade=false,string label=null,Sprite icon=null){
-            float x=upgrade?12f:7f,rightPadding=upgrade?NativeUpgradeRightPadding:9f;
-            var row=AddItemRow(rows,new Rect(4f,2+index*36,ConfirmationRowWidth,32f),prefab,label??ItemLabel(prefab),"",
+            float x=upgrade?NativeUpgradeLeftPadding:7f,rightPadding=upgrade?NativeUpgradeRightPadding:9f;
+            var row=AddItemRow(rows,new Rect(4f,2+index*ShopRowHeight,ConfirmationRowWidth,32f),prefab,label??ItemLabel(prefab),"",
                 false,x,rightPadding,false);
             if(icon!=null)NorroLor.UI.AddSprite(row,new Rect(x,2f,28f,28f),icon);
             var quantity=NorroLor.UI.AddText(row,new Rect(196f-rightPadding,0,136,32),valueText,17,alignment:TextAnchor.MiddleRight);

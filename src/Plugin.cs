@@ -15,12 +15,12 @@ namespace BeltaRa
     [BepInPlugin("belbevan.yamm", "Yet Another Merchant Mod", "1.0.0")]
     public partial class Plugin : BaseUnityPlugin
     {
+        private long _resetRequestToken;
         /// <summary>
         /// Nonzero only while a settlement is in flight. FinishSettlement ignores zero and any
         /// token other than this one, so a late reply for an older settlement cannot clear the
         /// current one.
         /// </summary>
-        private long _resetRequestToken;
         private long _settlementToken;
         private float _settlementExpires;
         private string _submittedMerchant;
