@@ -50,7 +50,7 @@ namespace BeltaRa
             var nextTier = _confirmedUpgradeTarget;
             // Ready needs a tier below 7, no construction in progress, the next tier unlocked, and
             // all required materials present.
-            bool ready = merchant.Level < 7 && merchant.ConstructionEndsUtcTicks == 0 &&
+            bool ready = merchant.Level < Progression.MaximumTier && merchant.ConstructionEndsUtcTicks == 0 &&
                 merchant.Level + 1 <= MenuHighestUnlockedTier() && MerchantUpgradeCatalog.HasRequiredMaterials(MenuState, merchant);
             // Coins come first, then larger amounts, then items ordered by label ignoring case.
             var contributions = merchant.Contributions
@@ -89,12 +89,12 @@ namespace BeltaRa
                 addRow("Purchase Discount", currentDiscount + "%", nextDiscount + "%", null);
             if (Tuning.Progression.HasGrandBounties(nextTier))
                 addRow("Grand Bounties", UnlocksGrandBounties(currentTier, nextTier) ? "Unlocked" : "", null,
-                    "Occasional larger bounties with better rewards.");
+                    GrandBountiesDescription);
             if (Tuning.Progression.HasThrivingEconomy(nextTier))
                 addRow("Thriving Economy", UnlocksThrivingEconomy(currentTier, nextTier) ? "Unlocked" : "", null, ThrivingEconomyDescription);
             if (Tuning.Progression.HasRemoteTrading(nextTier))
-                addRow("Mail Orders", UnlocksMailOrders(currentTier, nextTier) ? "Unlocked" : "",
-                    null, "Buy goods and complete bounties remotely through a mailbox.");
+                addRow(MailOrderLabel, UnlocksMailOrders(currentTier, nextTier) ? "Unlocked" : "",
+                    null, MailOrdersDescription);
             addRow("Construction Time", ConstructionDurationLabel(), null, null);
             for (int i = 0; i < contributions.Length; i++)
             {
@@ -189,7 +189,7 @@ namespace BeltaRa
             // Rows are shown in this order, but each stepper is stored at its item index rather
             // than its row, so that SyncRows reads the same slot in amounts, caps and steppers.
             int[] indices = (development
-                ? Enumerable.Range(0, amounts.Length).OrderBy(MenuContainerSelectionRank)
+                ? Enumerable.Range(0, amounts.Length).OrderBy(PickerItemRank)
                 : Enumerable.Range(0, amounts.Length)).ToArray();
             int[] caps = Enumerable.Range(0, amounts.Length)
                 .Select(i => MenuContributionCap(merchant, menuContract, assignment, i, development)).ToArray();
@@ -266,7 +266,7 @@ namespace BeltaRa
         }
 
         // Coins first; OrderBy is stable, so the other materials keep their catalog order.
-        private int MenuContainerSelectionRank(int index)
+        private int PickerItemRank(int index)
         {
             return _pickerItems[index].Prefab == "Coins" ? 0 : 1;
         }
@@ -347,7 +347,7 @@ namespace BeltaRa
                     var scroll = parent.GetComponentInParent<ScrollRect>();
                     // The tooltip is parented to the scroll view's parent when there is one,
                     // instead of to the scrolled content.
-                    var tooltipParent = scroll != null ? scroll.transform.parent as Transform : parent;
+                    var tooltipParent = scroll != null ? scroll.transform.parent : parent;
                     NativeFallbackTooltip(info.gameObject, tooltipParent, new Rect(0, 0, 320f, 42f),
                         tooltip, info.transform as RectTransform);
                 }
@@ -388,7 +388,7 @@ namespace BeltaRa
                 }
             }
 
-            const float nameStart = 12f;
+            const float nameStart = NativeUpgradeLeftPadding;
             var name = AddText(row, new Rect(nameStart, 0f, Mathf.Max(1f, compactEnd - nameStart), 32f),
                 label, fontSize, false, null, TextAnchor.MiddleLeft);
             name.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -422,13 +422,13 @@ namespace BeltaRa
             var menuMerchant = IsLeaderboard || MenuState == null ? null : MenuState.FindMerchant(_merchant);
             // The wider development layout is used only for a merchant at tier 7 or higher, and it
             // moves the title and close button.
-            bool development = IsDevelopment && menuMerchant != null && menuMerchant.Level >= 7;
+            bool development = IsDevelopment && menuMerchant != null && menuMerchant.Level >= Progression.MaximumTier;
             float titleX = IsDevelopment ? (development ? 205 : 83) : 17f;
             AddText(root, IsLeaderboard ? new Rect(78, 6, 704, 48) : new Rect(titleX, 6, 500, 48), IsLeaderboard ? "Leaderboard" : merchant, 30, true, NativeHeadingColor,
                 IsLeaderboard ? TextAnchor.MiddleCenter : TextAnchor.MiddleLeft);
             bool dialogVisible = _navigation.ActiveDialog != MenuDialog.None;
             float closeX = IsDevelopment ? (development ? 608 : 720) : 792;
-            AddButton(root, new Rect(closeX, NativeDialogContentGap, 50f, 38f), "X", () => CloseInfo(), !dialogVisible, true);
+            AddButton(root, new Rect(closeX, 14f, 50f, 38f), "X", () => CloseInfo(), !dialogVisible, true);
             // Without state, only the title and close button are built.
             if (MenuState == null)
             {
@@ -438,11 +438,10 @@ namespace BeltaRa
 
             if (!IsLeaderboard && !IsDevelopment)
             {
-                var track = menuMerchant;
-                int currentTier = track.Level;
+                int currentTier = menuMerchant.Level;
                 var resultLabel = AddText(root, new Rect(440, 48, 340, 19), "", 13,
                     false, NativeSecondaryText, TextAnchor.MiddleRight);
-                for (int numeral = 1; numeral <= 7; numeral++)
+                for (int numeral = 1; numeral <= Progression.MaximumTier; numeral++)
                 {
                     // Seven tier markers, 33 pixels apart, starting at x 555.
                     NativeTierMarker(root, new Rect(555 + (numeral - 1) * 33, 22.5f, 21f, 21f), numeral, currentTier, resultLabel);

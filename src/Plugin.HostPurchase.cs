@@ -207,7 +207,7 @@ namespace BeltaRa
                 return;
             }
             // Startup, hot-load, and login may race; throttle duplicate recovery attempts.
-            _nextHostRecovery = Time.unscaledTime + 5f;
+            _nextHostRecovery = Time.unscaledTime + PaymentRecoverySeconds;
             // At Applied the reward is already given and only acknowledgement is outstanding.
             // FinishHostPurchase would block here because the status is not Paid.
             if (_hostPurchase.Status == PaymentStage.Applied)
@@ -278,7 +278,7 @@ namespace BeltaRa
                     // Delivery failed without throwing, so nothing was handed out. Rolling back to
                     // Paid lets a later recovery attempt retry after the five-second delay.
                     _hostPurchase.Status = PaymentStage.Paid;
-                    _nextHostRecovery = Time.unscaledTime + 5f;
+                    _nextHostRecovery = Time.unscaledTime + PaymentRecoverySeconds;
                     return SavePayment(HostPurchasePath, _hostPurchase, ref _hostPurchaseBlocked)
                         ? HostPurchaseStatus.Retry
                         : HostPurchaseStatus.Blocked;
@@ -331,7 +331,7 @@ namespace BeltaRa
             // Instance and Log are assigned first so code run later in Awake can reach them.
             Instance = this;
             Log = Logger;
-            Tuning.Check(7);
+            Tuning.Check(Progression.MaximumTier);
             BindSettings();
             MelteRo.Generator.Initialize(null);
             MerchantGeneration.Initialize();

@@ -32,11 +32,11 @@ namespace BeltaRa
                 if (status == Reply.MailQuote)
                 {
                     string merchant = pkg.ReadString();
-                    float postage = float.Parse(pkg.ReadString(), CultureInfo.InvariantCulture); int capacity = pkg.ReadInt();
+                    float km = float.Parse(pkg.ReadString(), CultureInfo.InvariantCulture); int fee = pkg.ReadInt();
                     if (token == _mailQuoteToken)
                     {
                         _mailQuoteToken = 0;
-                        if (IsMenuOpen && IsMailbox) EnterMailMerchant(merchant, postage, capacity);
+                        if (IsMenuOpen && IsMailbox) EnterMailMerchant(merchant, km, fee);
                     } return;
                 }
                 if (status == Reply.TxAcked) { FinishPaymentRecovery(token); return; }
@@ -118,8 +118,8 @@ namespace BeltaRa
                 if (status == Reply.MerchantNotice)
                 {
                     string merchant = pkg.ReadString();
-                    int upgrade = pkg.ReadInt();
-                    PushNotice(Notice.MerchantUpgraded, merchant + " has reached Tier " + ToRoman(upgrade), 6f);
+                    int tier = pkg.ReadInt();
+                    PushNotice(Notice.MerchantUpgraded, merchant + " has reached Tier " + ToRoman(tier), 6f);
                     _nextNetworkSync = 0;
                     return;
                 }
@@ -151,7 +151,7 @@ namespace BeltaRa
                     if (token == _commissionDepositToken) _commissionDepositToken = 0;
                     string message = pkg.ReadString();
                     ErrorCode code = (ErrorCode)pkg.ReadInt();
-                    if (token is var quote && (quote == _mailQuoteToken || quote == _mailClaimToken))
+                    if (token == _mailQuoteToken || token == _mailClaimToken)
                     {
                         _mailClaimToken = _mailQuoteToken = 0;
                         _mailDiscardPending = false;
@@ -303,7 +303,7 @@ namespace BeltaRa
             {
                 // A snapshot that fails to parse forces a full Sync 3 seconds later instead of an
                 // incremental Check.
-                if (status == Reply.State) { _forceSnapshot = true; _nextNetworkSync = Time.unscaledTime + 3f; }
+                if (status == Reply.State) { _forceSnapshot = true; _nextNetworkSync = Time.unscaledTime + SyncRetrySeconds; }
                 Log.LogError($"Merchant reply error: {exception}");
             }
         }
@@ -350,7 +350,7 @@ namespace BeltaRa
             // If a newer revision was announced while this one was in flight, sync again at once.
             // While admin test mode is requested but not yet granted, poll every 3 seconds.
             _nextNetworkSync = RevisionOrder.IsNewer(_highestAnnouncedRevision, revision) ? 0f
-                : Time.unscaledTime + ((RestrictionsRequested && !adminAvailable) ? 3f : SyncCheckSeconds);
+                : Time.unscaledTime + ((RestrictionsRequested && !adminAvailable) ? SyncRetrySeconds : SyncCheckSeconds);
             if (_remoteAdminTestAllowed != adminAvailable) _nativeDirty = true;
             _remoteAdminTestAllowed = adminAvailable;
             if (previousResetSerial >= 0 && previousResetSerial != State.MerchantResetSerial) RefreshAfterMerchantReset();
@@ -479,7 +479,7 @@ namespace BeltaRa
                 {
                     // Poll every 3 seconds while there is no state, a full snapshot is forced, or
                     // the admin grant is pending.
-                    _nextNetworkSync = Time.unscaledTime + (State == null || _forceSnapshot || RestrictionsRequested && !_remoteAdminTestAllowed ? 3f : SyncCheckSeconds);
+                    _nextNetworkSync = Time.unscaledTime + (State == null || _forceSnapshot || RestrictionsRequested && !_remoteAdminTestAllowed ? SyncRetrySeconds : SyncCheckSeconds);
                     SendMerchantRequest(State == null || _forceSnapshot ? Request.Sync : Request.Check, "", "", _clientRevision, null);
                 }
             }
@@ -666,7 +666,7 @@ namespace BeltaRa
                 Log.LogError($"Inventory mutation did not complete. Retained journal {PaymentPath}");
                 return;
             }
-            _nextPaymentRecovery = Time.unscaledTime + 5f;
+            _nextPaymentRecovery = Time.unscaledTime + PaymentRecoverySeconds;
             // Applied asks the server to acknowledge (TxAck). Paid asks whether the server
             // committed (TxRecover). Either is retried every 5 seconds until a TxAcked or
             // TxNotCommitted reply arrives.
@@ -715,7 +715,7 @@ namespace BeltaRa
             // the method returns false.
             _paymentJournal.Status = PaymentStage.Paid;
             if (!SavePayment(PaymentPath, _paymentJournal, ref _paymentBlocked)) return false;
-            _nextPaymentRecovery = Time.unscaledTime + 5f;
+            _nextPaymentRecovery = Time.unscaledTime + PaymentRecoverySeconds;
             SendCommit(Request.Commit, token);
             return true;
         }

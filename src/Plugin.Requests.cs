@@ -38,7 +38,7 @@ namespace BeltaRa
             bool development=IsDevelopment;
             float height=IsLeaderboard?700f:670f;
             MerchantState developmentState=development&&MenuState!=null?MenuState.FindMerchant(_merchant):null;
-            bool maxed=developmentState!=null&&developmentState.Level>=7;
+            bool maxed=developmentState!=null&&developmentState.Level>=Progression.MaximumTier;
             if(developmentState!=null)
             {
                 // Height while a merchant is developing is 57 if maxed or 78 otherwise, plus the
@@ -106,7 +106,7 @@ namespace BeltaRa
                 Vector2.zero,560,90,false);
             _nativeNotice.name="Economy_Notice";
             UI.AddText(_nativeNotice.transform,new Rect(12,9,536,35),_eventTitle,23,true,UI.NativeHeadingColor,TextAnchor.MiddleLeft);
-            UI.AddText(_nativeNotice.transform,new Rect(12,ContributionStride,536,33),_eventDetail,16,false,null,TextAnchor.MiddleLeft);
+            UI.AddText(_nativeNotice.transform,new Rect(12,44,536,33),_eventDetail,16,false,null,TextAnchor.MiddleLeft);
             _nativeNoticeText=text;
         }
         private static string ShortRemaining(long ticks)
@@ -188,7 +188,7 @@ namespace BeltaRa
             content.Add(state.ConstructionTargetLevel);
             content.Add(MenuHighestUnlockedTier());content.Add(MenuRestrictionsRemoved);
             // A maxed merchant or one under construction lists no resources.
-            if(state.Level>=7||state.ConstructionEndsUtcTicks>0)return;
+            if(state.Level>=Progression.MaximumTier||state.ConstructionEndsUtcTicks>0)return;
             bool contributing=_navigation.Has(MenuDialog.Contributions);
             long player=Player.m_localPlayer.GetPlayerID();
             foreach(var resource in contributing
@@ -446,7 +446,7 @@ namespace BeltaRa
                         {Reject(sender,token,"Merchant development changed. Review the current upgrade.");return;}
                     // Level 7 is the cap. The next level also may not exceed the highest unlocked
                     // tier.
-                    if(state.Level>=7||state.Level+1>HighestUnlockedTier(isAdmin)||
+                    if(state.Level>=Progression.MaximumTier||state.Level+1>HighestUnlockedTier(isAdmin)||
                         !MerchantUpgradeCatalog.HasRequiredMaterials(State,state))
                         {Reject(sender,token,"Upgrade prerequisites not met.");return;}
                     // An upgrade is persisted immediately and never becomes a pending transaction.

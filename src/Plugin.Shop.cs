@@ -54,7 +54,7 @@ namespace BeltaRa
             }
             if (commissionCooldown > 0 && !MenuRestrictionsRemoved)
             {
-                NorroLor.UI.AddText(commissionCard, new Rect(18f, 112f, 308f, ShopNameX), "Next bounty pending", 21, true, null, TextAnchor.MiddleLeft);
+                NorroLor.UI.AddText(commissionCard, new Rect(18f, 112f, 308f, 42f), "Next bounty pending", 21, true, null, TextAnchor.MiddleLeft);
                 _nativeCommissionTimer = NorroLor.UI.AddText(commissionCard, new Rect(18f, 165f, 308f, 35f), FormatCooldown(commissionCooldown), 24, true, null, TextAnchor.MiddleLeft);
             }
             else if (!hasCommission)
@@ -126,24 +126,24 @@ namespace BeltaRa
             // The value is clamped at zero, so an overdue refresh reads as zero rather than
             // negative.
             long refreshRemaining = Math.Max(0L, MenuState.NextGlobalOfferRefreshUtcTicks - DateTime.UtcNow.Ticks);
-            _nativeRefreshTimer = NorroLor.UI.AddText(shopCard, new Rect(12f, 40f, 242f, NativeDialogBottomPadding), "Refresh in " + ShortRemaining(refreshRemaining), 15, false, null, TextAnchor.MiddleLeft);
+            _nativeRefreshTimer = NorroLor.UI.AddText(shopCard, new Rect(12f, 40f, 242f, 27f), "Refresh in " + ShortRemaining(refreshRemaining), 15, false, null, TextAnchor.MiddleLeft);
             float shopRight = 302f;
             _nativeWallet = AddCoins(shopCard, new Rect(shopRight, 34f, 146f, 33f), MenuInventoryAmount("Coins"), CoinAmountLayout.Wallet);
-            _nativeCartReset = NativeResetButton(shopCard, new Rect(shopRight - MailResponseTimeout - 31f, 35f, 31f, 31f), ResetCartSelection, false, false, false);
+            _nativeCartReset = NativeResetButton(shopCard, new Rect(shopRight - 10f - 31f, 35f, 31f, 31f), ResetCartSelection, false, false, false);
 
             BuyListing[] listings = MerchantBuyCatalog.Eligible(_merchant, merchant.Level, MenuState).ToArray();
-            Transform shopRows = AddScroll(shopCard, new Rect(8f, 72f, 454f, ShopViewportHeight), listings.Length * 40f + 4f, "shop_" + _merchant, false, ScrollStyle.Shop);
+            Transform shopRows = AddScroll(shopCard, new Rect(8f, 72f, 454f, ShopViewportHeight), listings.Length * ShopRowPitch + 4f, "shop_" + _merchant, false, ScrollStyle.Shop);
             for (int shopRowIndex = 0; shopRowIndex < listings.Length; shopRowIndex++)
                 BuildShopRow(shopRows, shopCard, listings[shopRowIndex], shopRowIndex);
             _nativeCartSummary = AddCoins(shopCard, new Rect(20f, 501f, 198f, 37f), 0, CoinAmountLayout.Total);
-            _nativeCartButton = AddButton(shopCard, new Rect(244f, 498f, 214f, ShopFooterHeight), "Buy", OpenCartConfirmation, false, true, NorroLor.UI.ButtonKind.Normal);
+            _nativeCartButton = AddButton(shopCard, new Rect(244f, ShopFooterY, ShopFooterWidth, ShopFooterHeight), "Buy", OpenCartConfirmation, false, true, NorroLor.UI.ButtonKind.Normal);
             // Rows are built with placeholder price and stepper values. This call applies stock,
             // prices, limits and ordering.
             RefreshShopStock();
         }
 
         // The highest tier whose progression gate is open.
-        private int UnlockedRequirementPrereqs() => MenuHighestUnlockedTier();
+        private int UnlockedListingTier() => MenuHighestUnlockedTier();
 
         private int BuyLimit(BuyListing listing)
         {
@@ -187,7 +187,7 @@ namespace BeltaRa
             // is stable, so catalog order is kept within each group.
             foreach (var ordered in _nativeStockRows.Select(delegate(NativeStockRow candidate)
             {
-                bool unavailable = Player.m_localPlayer == null || !MenuState.IsListingAvailableTo(candidate.Listing, tier, Player.m_localPlayer.GetPlayerID(), contract, UnlockedRequirementPrereqs());
+                bool unavailable = Player.m_localPlayer == null || !MenuState.IsListingAvailableTo(candidate.Listing, tier, Player.m_localPlayer.GetPlayerID(), contract, UnlockedListingTier());
                 int stock = unavailable ? 0 : MenuState.AvailableStock(candidate.Listing.Merchant, candidate.Listing.Prefab, candidate.Listing.BaseStock);
                 return new { Row = candidate, Blocked = unavailable, Stock = stock };
             }).OrderBy(entry => entry.Blocked ? 2 : entry.Stock <= 0 ? 1 : 0))
@@ -197,7 +197,7 @@ namespace BeltaRa
                     continue;
                 // Rows are repacked in display order. A row without a container is skipped without
                 // using up a slot.
-                NorroLor.UI.SetRect(row.Container, new Rect(4f, 4f + visibleRow++ * 40f, ShopRowWidth, 36f));
+                NorroLor.UI.SetRect(row.Container, new Rect(4f, 4f + visibleRow++ * ShopRowPitch, ShopRowWidth, ShopRowHeight));
                 bool unavailable = ordered.Blocked;
                 int stock = ordered.Stock;
                 bool sold = !unavailable && stock <= 0;
@@ -270,7 +270,7 @@ namespace BeltaRa
         private void BuildShopRow(Transform rows, Transform panel, BuyListing listing, int index)
         {
             string key = listing.Key;
-            var container = NorroLor.UI.AddContainer(rows, new Rect(4f, 4f + index * 40f, ShopRowWidth, ShopRowHeight), true);
+            var container = NorroLor.UI.AddContainer(rows, new Rect(4f, 4f + index * ShopRowPitch, ShopRowWidth, ShopRowHeight), true);
             Transform parent = container.transform;
             Image icon = NorroLor.UI.AddIcon(parent, new Rect(7f, 4f, 28f, 28f), listing.Prefab);
             Text name = NorroLor.UI.AddText(parent, new Rect(ShopNameX, 0f, ShopNameWidth, ShopRowHeight), ItemLabel(listing.Prefab), 16, false, null, TextAnchor.MiddleLeft);
@@ -303,24 +303,24 @@ namespace BeltaRa
             float rowHeight;
             switch (style)
             {
-                case ScrollStyle.Shop: rowHeight = 40f; break;
+                case ScrollStyle.Shop: rowHeight = ShopRowPitch; break;
                 case ScrollStyle.Contributions: rowHeight = ContributionStride; break;
                 case ScrollStyle.Ranking: rowHeight = 35f; break;
                 case ScrollStyle.CommodityList: rowHeight = 26f; break;
                 default: rowHeight = 36f; break;
             }
-            float rightPadding;
+            float maximumSpeed;
             switch (style)
             {
                 case ScrollStyle.Ranking:
                 case ScrollStyle.CommodityList:
-                    rightPadding = 20f;
+                    maximumSpeed = 20f;
                     break;
                 default:
-                    rightPadding = 6f;
+                    maximumSpeed = 6f;
                     break;
             }
-            var scroll = NorroLor.UI.CreateScroll(parent, rect, contentHeight, backgroundVisible, rowHeight, rightPadding, style == ScrollStyle.Shop);
+            var scroll = NorroLor.UI.CreateScroll(parent, rect, contentHeight, backgroundVisible, rowHeight, maximumSpeed, style == ScrollStyle.Shop);
             scroll.gameObject.name = "Economy_Scroll_" + id;
             // The commodity list always opens at its default position. Other scrolls restore their
             // last position per id, and ids carry the merchant.

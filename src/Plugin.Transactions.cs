@@ -589,7 +589,7 @@ namespace BeltaRa
                 bool mailboxUnlocked = State.UnlockMailbox();
                 // Reservations are released after stock limits are normalized, so returned amounts
                 // are clamped against the normalized capacities.
-                bool reservations = RestoreAbandonedReservations();
+                bool reservationsRestored = RestoreAbandonedReservations();
                 bool added = State.EnsurePremiumOffers();
                 State.ConstructionMinutes = Math.Max(1, BuildMinutes.Value);
                 _snapshotCache.Clear();
@@ -598,7 +598,7 @@ namespace BeltaRa
                 // load.
                 _pending.Clear();
                 bool cooldownsReset = State.ResetCooldownsForConfig(ContractCooldownMinutes.Value);
-                if (migrated || cooldownsReset || added || reservations || mailboxUnlocked || normalizedStockLimits)
+                if (migrated || cooldownsReset || added || reservationsRestored || mailboxUnlocked || normalizedStockLimits)
                     Save();
             }
             catch (Exception ex)
@@ -667,7 +667,7 @@ namespace BeltaRa
         {
             _buyFeedback = message;
             _buyError = error;
-            _buyFeedbackUntil = Time.unscaledTime + (error ? 2f : SuccessFeedbackSeconds);
+            _buyFeedbackUntil = Time.unscaledTime + (error ? ErrorFeedbackSeconds : SuccessFeedbackSeconds);
         }
         private bool CanBuyHere
         {
@@ -765,10 +765,10 @@ namespace BeltaRa
                 return true;
             }
             int coins = (RestrictionsRemoved) ? 0 : checked(unit * count);
-            var status2 = PurchaseHost(listing, count, coins);
-            if (status2 == HostPurchaseStatus.Delivered) BuyFeedback("Purchased " + count + " × " + listing.Prefab + " for " + coins + " Coins.", error: false);
-            else BuyFeedback(HostPurchaseMessage(status2));
-            return status2 == HostPurchaseStatus.Delivered;
+            var hostStatus = PurchaseHost(listing, count, coins);
+            if (hostStatus == HostPurchaseStatus.Delivered) BuyFeedback("Purchased " + count + " × " + listing.Prefab + " for " + coins + " Coins.", error: false);
+            else BuyFeedback(HostPurchaseMessage(hostStatus));
+            return hostStatus == HostPurchaseStatus.Delivered;
         }
 
         /// <summary>
