@@ -23,7 +23,7 @@ namespace BeltaRa
             {
                 // The icon is at most 8 units square, and smaller when the button is too small to
                 // fit it after padding.
-                float size = Mathf.Min(8f, Mathf.Min(rect.width, rect.height) - NativeUpgradeRightPadding);
+                float size = Mathf.Min(8f, Mathf.Min(rect.width, rect.height) - 20f);
                 UI
                     .AddSprite(button.transform, new Rect((rect.width - size) / 2f, (rect.height - size) / 2f, size, size), icon)
                     .color = UI.NativeResetTint;
@@ -384,7 +384,7 @@ namespace BeltaRa
             amounts[index] = Mathf.Clamp(amounts[index], min, cap);
             Transform row = UI.AddContainer(rows, new Rect(4f, 2 + rowIndex * ContributionStride, ContributionRowWidth, 40f), true).transform;
             UI.AddIcon(row, new Rect(7f, 6f, 28f, 28f), prefab);
-            UI.AddText(row, new Rect(DevelopmentRowsY, 0f, 209f, 40f), name, 17, false, grand ? UI.NativeProgressColor : Color.white, TextAnchor.MiddleLeft);
+            UI.AddText(row, new Rect(47f, 0f, 209f, 40f), name, 17, false, grand ? UI.NativeProgressColor : Color.white, TextAnchor.MiddleLeft);
             // The slider range covers the larger of the cap and the outstanding requirement, so
             // the bar shows the full gap even when the player can give less.
             int max = Math.Max(cap, Math.Max(0, required - deposited));
@@ -392,7 +392,7 @@ namespace BeltaRa
             // The label adds the pending value to the deposit and floors it at zero. Example:
             // deposited 30, required 50, value -10 gives "20 / 50". The long cast keeps the sum
             // from overflowing.
-            UI.NativeContributionSlider slider = UI.NativeBoundedSlider(row, new Rect(286f, 8f, ShopMinusX, 24f), min, max, cap, amounts[index], deposited >= required && required > 0, value => Math.Max(0, (long)deposited + value).ToString("N0") + " / " + required.ToString("N0"), rows.parent.parent, artwork, GalleryActive);
+            UI.NativeContributionSlider slider = UI.NativeBoundedSlider(row, new Rect(286f, 8f, 304f, 24f), min, max, cap, amounts[index], deposited >= required && required > 0, value => Math.Max(0, (long)deposited + value).ToString("N0") + " / " + required.ToString("N0"), rows.parent.parent, artwork, GalleryActive);
             UI.NativeQuantityStepper stepper = AddStepper(row, new Rect(614f, 6f, 144f, 28f), showStock: false, amounts[index], min, cap, adjustable, value =>
             {
                 // Writes into the shared amounts array, which is what the submit path reads.
@@ -533,7 +533,7 @@ namespace BeltaRa
             }
             MerchantState merchant = MenuState.FindMerchant(_merchant);
             // Level 7 is the maximum. No upgrade can be confirmed while construction is running.
-            if (merchant.Level >= 7 || merchant.ConstructionEndsUtcTicks > 0)
+            if (merchant.Level >= Progression.MaximumTier || merchant.ConstructionEndsUtcTicks > 0)
             {
                 return;
             }
@@ -548,7 +548,7 @@ namespace BeltaRa
         {
             return merchant != null &&
                 _confirmedUpgradeTarget >= 2 &&
-                _confirmedUpgradeTarget <= 7 &&
+                _confirmedUpgradeTarget <= Progression.MaximumTier &&
                 merchant.Level + 1 == _confirmedUpgradeTarget &&
                 merchant.ConstructionEndsUtcTicks == 0;
         }
@@ -625,7 +625,7 @@ namespace BeltaRa
         {
             // Out-of-range levels are clamped to 1 to 7 for layout. Level 7 uses a fixed height.
             int tier = Mathf.Clamp(merchant.Level, 1, 7);
-            if (tier == 7)
+            if (tier == Progression.MaximumTier)
             {
                 return 262f;
             }
@@ -659,7 +659,7 @@ namespace BeltaRa
         private void BuildDevelopment(Transform root, MerchantState merchant)
         {
             int tier = Mathf.Clamp(merchant.Level, 1, 7);
-            bool maximum = tier == 7;
+            bool maximum = tier == Progression.MaximumTier;
             bool building = !maximum && merchant.ConstructionEndsUtcTicks > 0;
             // At maximum level the target equals the tier, so the "target" discount is the current
             // one.
@@ -670,14 +670,14 @@ namespace BeltaRa
             if (!maximum)
             {
                 UI.AddText(panel, new Rect(15f, 5f, 163f, 34f), "Development", 24, true, UI.NativeHeadingColor, TextAnchor.MiddleLeft);
-                UI.AddText(panel, new Rect(185f, 5f, ShopRowHeight, 34f), ToRoman(tier), 24, true, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
-                UI.AddText(panel, new Rect(224f, 5f, 30f, 34f), "→", Plugin.GalleryPageCount, false, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
-                UI.AddText(panel, new Rect(257f, 5f, ShopNameX, 34f), ToRoman(target), 24, true, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
+                UI.AddText(panel, new Rect(185f, 5f, 36f, 34f), ToRoman(tier), 24, true, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
+                UI.AddText(panel, new Rect(224f, 5f, 30f, 34f), "→", 22, false, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
+                UI.AddText(panel, new Rect(257f, 5f, 42f, 34f), ToRoman(target), 24, true, UI.NativeHeadingColor, TextAnchor.MiddleCenter);
             }
-            Text progress_text = UI.AddText(panel, new Rect(width - 364f, maximum ? GalleryPageCount : 29, 348f, 15f), "", 13, false, UI.NativeSecondaryText, TextAnchor.MiddleRight);
+            Text progress_text = UI.AddText(panel, new Rect(width - 364f, maximum ? 22 : 29, 348f, 15f), "", 13, false, UI.NativeSecondaryText, TextAnchor.MiddleRight);
             if (!maximum)
             {
-                for (int progression_tier = 1; progression_tier <= 7; progression_tier++)
+                for (int progression_tier = 1; progression_tier <= Progression.MaximumTier; progression_tier++)
                 {
                     NativeTierMarker(panel, new Rect(width - 246f + (progression_tier - 1) * 33, 11.5f, 21f, 21f), progression_tier, tier, progress_text);
                 }
@@ -688,7 +688,7 @@ namespace BeltaRa
             int target_discount = Tuning.Progression.PurchaseDiscount(target);
             if (maximum)
             {
-                for (int progression_tier = 1; progression_tier <= 7; progression_tier++)
+                for (int progression_tier = 1; progression_tier <= Progression.MaximumTier; progression_tier++)
                 {
                     NativeTierMarker(panel, new Rect((width - 219f) / 2f + (progression_tier - 1) * 33f, 1.5f, 21f, 21f), progression_tier, tier, progress_text, false);
                 }
@@ -759,17 +759,17 @@ namespace BeltaRa
                 AddButton(panel, new Rect(15f, footer_y, 327f, ShopFooterHeight), "Adjust Contributions", OpenContributionPicker, player_available, rebuild: true, UI.ButtonKind.Normal);
                 if (materials)
                 {
-                    AddPrimaryButton(panel, new Rect(ConfirmationContentWidth, footer_y, 329f, ShopFooterHeight), "Upgrade", OpenUpgradeConfirmation, player_available && !locked);
+                    AddPrimaryButton(panel, new Rect(350f, footer_y, 329f, ShopFooterHeight), "Upgrade", OpenUpgradeConfirmation, player_available && !locked);
                 }
                 else
                 {
-                    NativeProgressFooter(panel, new Rect(ConfirmationContentWidth, footer_y, 329f, ShopFooterHeight), progress);
+                    NativeProgressFooter(panel, new Rect(350f, footer_y, 329f, ShopFooterHeight), progress);
                 }
             }
             // The benefit rows sit 4 units higher when the requirement list is shown.
             float benefits_y = building ? unlock_y : unlock_y - 4f;
             AddBenefitRow(panel, 15f, benefits_y, 327f, "Unique Commodities", unique.ToString("N0") + "  →  " + target_unique.ToString("N0"));
-            AddBenefitRow(panel, ConfirmationContentWidth, benefits_y, 329f, "Bounty Tier", ToRoman(tier) + "  →  " + ToRoman(target));
+            AddBenefitRow(panel, 350f, benefits_y, 329f, "Bounty Tier", ToRoman(tier) + "  →  " + ToRoman(target));
             float discount_y = benefits_y + ShopRowHeight;
             if (target_discount > 0)
             {
@@ -777,7 +777,7 @@ namespace BeltaRa
             }
             if (Tuning.Progression.HasGrandBounties(target))
             {
-                AddBenefitRow(panel, ConfirmationContentWidth, discount_y, 329f, "Grand Bounties", UnlocksGrandBounties(tier, target) ? "Unlocked" : "", GrandBountiesDescription);
+                AddBenefitRow(panel, 350f, discount_y, 329f, "Grand Bounties", UnlocksGrandBounties(tier, target) ? "Unlocked" : "", GrandBountiesDescription);
             }
             if (Tuning.Progression.HasThrivingEconomy(target))
             {
@@ -790,7 +790,7 @@ namespace BeltaRa
                 AddBenefitRow(panel, economy_x, discount_y, economy_width, "Thriving Economy", UnlocksThrivingEconomy(tier, target) ? "Unlocked" : "", ThrivingEconomyDescription);
                 if (split_row)
                 {
-                    AddBenefitRow(panel, ConfirmationContentWidth, discount_y, 329f, MailOrderLabel, UnlocksMailOrders(tier, target) ? "Unlocked" : "", MailOrdersDescription);
+                    AddBenefitRow(panel, 350f, discount_y, 329f, MailOrderLabel, UnlocksMailOrders(tier, target) ? "Unlocked" : "", MailOrdersDescription);
                 }
             }
         }

@@ -504,7 +504,7 @@ public partial class Plugin : BaseUnityPlugin
         var row = UI.AddContainer(parent, rect).transform;
         if (!string.IsNullOrEmpty(iconPrefab))
             UI.AddIcon(row, new(7, 2, 28, 28), iconPrefab);
-        var text = UI.AddText(row, new(DevelopmentRowsY, 0, rect.width - 105, rect.height), label,
+        var text = UI.AddText(row, new(47, 0, rect.width - 105, rect.height), label,
             17, false, met ? UI.NativeDisabledText : Color.white, TextAnchor.MiddleLeft);
         if (met) UI.NativeStrikeText(text);
         UI.NativeTierDisc(row, new(rect.width - 39 + 1.5F, (rect.height - 21) / 2,

@@ -332,13 +332,13 @@ namespace NorroLor
         {
             mesh.Clear();
             Rect r = rectTransform.rect;
-            // The two vertices share apexY and the single point sits at baseY. With y up,
+            // The two vertices share baseY and the single point sits at apexY. With y up,
             // Ascending puts the point at the top.
-            float apexY = Ascending ? r.yMin : r.yMax;
-            float baseY = Ascending ? r.yMax : r.yMin;
-            mesh.AddVert(new Vector2(r.xMin, apexY), color, Vector2.zero);
-            mesh.AddVert(new Vector2(r.xMax, apexY), color, Vector2.zero);
-            mesh.AddVert(new Vector2(r.center.x, baseY), color, Vector2.zero);
+            float baseY = Ascending ? r.yMin : r.yMax;
+            float apexY = Ascending ? r.yMax : r.yMin;
+            mesh.AddVert(new Vector2(r.xMin, baseY), color, Vector2.zero);
+            mesh.AddVert(new Vector2(r.xMax, baseY), color, Vector2.zero);
+            mesh.AddVert(new Vector2(r.center.x, apexY), color, Vector2.zero);
             mesh.AddTriangle(0, 1, 2);
         }
     }
@@ -598,7 +598,7 @@ namespace NorroLor
         float _speed = 1f;
         bool _wheelActive;
 
-        internal float WheelStep { get; set; } = 26f;
+        internal float WheelStep { get; set; } = RowHeight;
         internal float MaximumSpeed { get; set; } = 6f;
 
         // Snap to child-row boundaries instead of whole wheel steps.

@@ -300,7 +300,7 @@ namespace NorroLor
                     // Brightness is 0.36 plus 1.5 times the source grey, capped at 1. For example,
                     // grey 0.2 gives 0.66, and any grey of about 0.43 or more gives full
                     // brightness. Alpha is kept unchanged.
-                    var brightness = Mathf.Clamp01(.36f + NativeBorderWidth * pixel.grayscale);
+                    var brightness = Mathf.Clamp01(.36f + 1.5f * pixel.grayscale);
                     pixels[index] = new Color(progressColor.r * brightness, progressColor.g * brightness, progressColor.b * brightness, pixel.a);
                 }
 
@@ -982,8 +982,8 @@ namespace NorroLor
             slider.wholeNumbers = true;
             slider.minValue = min;
             // Keep a non-empty range.
-            var range = Math.Max(maximum, min + 1);
-            slider.maxValue = range;
+            var sliderMaximum = Math.Max(maximum, min + 1);
+            slider.maxValue = sliderMaximum;
             // The slider is interactive only when the cap leaves room above the minimum.
             slider.interactable = !preview && cap > min;
             // Keyboard/gamepad navigation is not used.
@@ -994,10 +994,10 @@ namespace NorroLor
             const float innerTrackHeight = thresholdTrackHeight - 4f;
             // The 14 px track is centred vertically. A 24 px control gives a 5 px margin above and
             // below.
-            var railHeight = (rect.height - thresholdTrackHeight) / 2f;
-            NativeRounded(root.transform, new Rect(0, railHeight, rect.width, thresholdTrackHeight), NativeProgressTrack);
+            var railTop = (rect.height - thresholdTrackHeight) / 2f;
+            NativeRounded(root.transform, new Rect(0, railTop, rect.width, thresholdTrackHeight), NativeProgressTrack);
             // The inner track is a rounded mask that clips all fill segments.
-            var railSlot = AddContainer(root.transform, new Rect(2, railHeight + 2,
+            var railSlot = AddContainer(root.transform, new Rect(2, railTop + 2,
                 rect.width - 4, innerTrackHeight), false).transform;
             var railShape = railSlot.gameObject.AddComponent<NativeRoundedSurface>();
             railShape.Radius = 2f;
@@ -1010,7 +1010,7 @@ namespace NorroLor
             {
                 Slider = slider,
                 Minimum = min,
-                Maximum = range,
+                Maximum = sliderMaximum,
                 Cap = cap,
                 TrackWidth = rect.width - 4f,
                 TravelInset = 1f
@@ -1040,8 +1040,8 @@ namespace NorroLor
             // When the cap sits below the maximum a seam marker shows where it lies.
             if (cap < maximum) AddFill(railSlot, new Rect(capX - 1, 0, 2, innerTrackHeight), NativeOldValueColor);
             const float handleSize = NativeTierIndicatorSize;
-            var thresholdInset = (rect.height - handleSize) / 2f;
-            var handleRail = AddContainer(root.transform, new Rect(3f, thresholdInset, rect.width - 6f, handleSize), false);
+            var handleTop = (rect.height - handleSize) / 2f;
+            var handleRail = AddContainer(root.transform, new Rect(3f, handleTop, rect.width - 6f, handleSize), false);
             var handleArea = AddContainer(handleRail.transform, new Rect(0f, 0f, handleSize, handleSize), false);
             var handle = handleArea.GetComponent<RectTransform>();
             handle.anchorMin = Vector2.zero;
