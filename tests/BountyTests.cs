@@ -1,6 +1,6 @@
 namespace BeltaRa.Tests
 {
-    // The bounty jobs (J14-J17) and optional-content rewards (J30) run from the start as a player runs them.
+    // The bounty jobs and optional-content rewards run from the start as a player runs them.
     [Collection("Game")]
     public sealed class BountyTests : TempFolders
     {
@@ -74,7 +74,7 @@ namespace BeltaRa.Tests
                 Await(s, @"\. Bounty Updated\n");
                 s.Run("click Okay");
                 Assert.All(Goods, g => Assert.Equal(200, Count(s, g)));
-                // J14: the player's bounty, its items and amounts, and the coin reward.
+                // The player's bounty, its items and amounts, and the coin reward.
                 string screen = s.Run("screen");
                 (string name, int amount)[] items = Items(screen);
                 Assert.InRange(items.Length, 2, 4);
@@ -84,7 +84,7 @@ namespace BeltaRa.Tests
                 Assert.Matches(@"\. 0% Complete\n", screen);
                 (string first, int need) = items[0];
 
-                // J15: the picker caps each amount at what is still needed; nothing changed cannot be confirmed.
+                // The picker caps each amount at what is still needed; nothing changed cannot be confirmed.
                 s.Run("click Adjust Contributions");
                 screen = s.Run("screen");
                 Assert.Matches(@"\. \[Confirm\] \(disabled\)\n", screen);
@@ -99,7 +99,7 @@ namespace BeltaRa.Tests
                 Assert.Equal(198, Count(s, first));
                 Assert.Contains($". 2 / {need}\n", s.Run("screen"));
 
-                // J16: everything deposited, the bounty is settled for its reward and the cooldown starts.
+                // Everything deposited, the bounty is settled for its reward and the cooldown starts.
                 s.Run("click Adjust Contributions");
                 s.Run("click Add All");
                 s.Run("click Confirm");
@@ -115,7 +115,7 @@ namespace BeltaRa.Tests
                 Assert.Contains($"<CoinsEarned>{reward}</CoinsEarned>", world);
                 Assert.Contains("<Trades>1</Trades>", world);
 
-                // J17: when the cooldown is over, the host's banner and the coin sound.
+                // When the cooldown is over, the host's banner and the coin sound.
                 File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("CooldownMinutes = 30", "CooldownMinutes = 1"));
                 Assert.Contains("[Audio] sfx_coins", s.Run("wait 1.5"));
                 Assert.Matches(@"\. BOUNTY READY\n\d+\. Woodland has a new order\.\n", s.Run("screen"));
@@ -125,7 +125,7 @@ namespace BeltaRa.Tests
         [Fact]
         public void MailboxDepositIsReviewedBeforeTheItemsGo()
         {
-            // J15 through a mailbox: Woodland at the mail tier takes mail orders; its stall is placed once visited.
+            // Bounty deposits through a mailbox: Woodland at the mail tier takes mail orders; its stall is placed once visited.
             string data = Temp();
             new Session(new[] { "--data", data }, TextWriter.Null).Quit();
             SetLevel(data, "Woodland", Tuning.Progression.MailTier);
@@ -158,7 +158,7 @@ namespace BeltaRa.Tests
         [Fact]
         public void ClientSettlesAndTheSameCharacterElsewhereSeesTheBountyUpdated()
         {
-            // J16 on a client: the bounty, all deposited, is handed in by the same character from another seat while
+            // On a client: the bounty, all deposited, is handed in by the same character from another seat while
             // this one's settlement dialog is open; this one sees "Bounty Updated" and is paid nothing.
             var server = new ChildServer(Temp());
             Child other = null;
@@ -220,7 +220,7 @@ namespace BeltaRa.Tests
         [Fact]
         public void OptionalContentPaysAndSellsOnlyWhenItsItemsExist()
         {
-            // J30: Epic Loot's materials come before Jewelcrafting's gems; Monstrum's pelt joins the tier-2 Beastmaster's shop.
+            // Epic Loot's materials come before Jewelcrafting's gems; Monstrum's pelt joins the tier-2 Beastmaster's shop.
             string data = Temp();
             using (var s = new Session(new[] { "--data", data, "--content", "epicloot,jewelcrafting" }, TextWriter.Null))
             {

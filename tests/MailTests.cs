@@ -72,48 +72,48 @@ namespace BeltaRa.Tests
     [Collection("Game")]
     public sealed class MailTests : IClassFixture<MailWorld>
     {
-        private readonly MailWorld _w;
+        private readonly MailWorld _world;
 
         public MailTests(MailWorld world)
         {
-            _w = world;
-            _w.Close();
+            _world = world;
+            _world.Close();
         }
 
-        private string OpenPostal() => _w.Run("interact YAMM_Mailbox", "click Woodland", "screen");
+        private string OpenPostal() => _world.Run("interact YAMM_Mailbox", "click Woodland", "screen");
 
         [Fact]
         public void MailboxPieceIsLockedUntilTheMailTierThenCostsItsMaterials()
         {
-            Assert.Contains("Could not build YAMM_Mailbox", _w.Locked);
-            Assert.Matches(@"\. Unlocked\n\d+\. Mail Orders\n", _w.Development);
-            Assert.Contains("Built YAMM_Mailbox", _w.Built);
-            Assert.Equal(Tuning.Mail.Materials.First(m => m.Prefab == "Wood").Amount, _w.WoodBefore - _w.WoodAfter);
+            Assert.Contains("Could not build YAMM_Mailbox", _world.Locked);
+            Assert.Matches(@"\. Unlocked\n\d+\. Mail Orders\n", _world.Development);
+            Assert.Contains("Built YAMM_Mailbox", _world.Built);
+            Assert.Equal(Tuning.Mail.Materials.First(m => m.Prefab == "Wood").Amount, _world.WoodBefore - _world.WoodAfter);
         }
 
         [Fact]
         public void MailboxListsMailMerchantsAndQuotesPostageOnThePostalPage()
         {
-            string mailbox = _w.Run("interact YAMM_Mailbox", "screen");
+            string mailbox = _world.Run("interact YAMM_Mailbox", "screen");
             Assert.Contains(". Mail Box\n", mailbox);
             Assert.Contains(". [Woodland]\n", mailbox);
             Assert.DoesNotContain("[Agricultural]", mailbox);
-            Assert.Contains(". Buy Materials", _w.Run("click Woodland", "screen"));
-            string confirm = _w.Run("click +", "click Buy", "screen");
+            Assert.Contains(". Buy Materials", _world.Run("click Woodland", "screen"));
+            string confirm = _world.Run("click +", "click Buy", "screen");
             Assert.Matches(@"\. Postage \(0\.\d+ km\)\n\d+\. − 5 coins\n", confirm);
         }
 
         [Fact]
         public void PostalCartPaysGoodsAndPostageAndTheParcelArrivesAfterTheDeliveryTime()
         {
-            _w.Run("give Coins 100");
-            int coins = _w.Count("Coins");
+            _world.Run("give Coins 100");
+            int coins = _world.Count("Coins");
             OpenPostal();
-            int total = MailWorld.After(_w.Run("click +", "screen"), "Total:");
+            int total = MailWorld.After(_world.Run("click +", "screen"), "Total:");
             Assert.Equal(5 + 5, total);
             long now = DateTime.UtcNow.Ticks;
-            _w.Run("click Buy", "click Confirm");
-            Assert.Equal(coins - total, _w.Count("Coins"));
+            _world.Run("click Buy", "click Confirm");
+            Assert.Equal(coins - total, _world.Count("Coins"));
             MailParcel parcel = Plugin.State.Parcels(MailWorld.Me).Last();
             Assert.Equal("PineCone", parcel.Items.Single().Prefab);
             Assert.InRange(parcel.Arrives - now, TimeSpan.FromMinutes(Tuning.Mail.DeliveryMinutes).Ticks, TimeSpan.FromMinutes(Tuning.Mail.DeliveryMinutes).Ticks + TimeSpan.TicksPerSecond * 5);
@@ -124,15 +124,15 @@ namespace BeltaRa.Tests
         {
             foreach (string item in new[] { "Wood", "Resin", "Raspberry", "Feathers", "Blueberries", "Honey", "RoundLog" })
             {
-                _w.Run($"give {item} 100");
+                _world.Run($"give {item} 100");
             }
-            _w.Run("give Coins 20");
+            _world.Run("give Coins 20");
             int parcels = Plugin.State.CountParcels(MailWorld.Me);
             int reward = MailWorld.After(OpenPostal(), "Coins");
-            Assert.Contains("[Settle Bounty]", _w.Run("click Adjust Contributions", "click Add All", "click Confirm", "click Confirm", "screen"));
-            int coins = _w.Count("Coins");
-            Assert.Contains("Next bounty pending", _w.Run("click Settle Bounty", "click Confirm", "screen"));
-            Assert.Equal(coins - 5, _w.Count("Coins"));
+            Assert.Contains("[Settle Bounty]", _world.Run("click Adjust Contributions", "click Add All", "click Confirm", "click Confirm", "screen"));
+            int coins = _world.Count("Coins");
+            Assert.Contains("Next bounty pending", _world.Run("click Settle Bounty", "click Confirm", "screen"));
+            Assert.Equal(coins - 5, _world.Count("Coins"));
             MailParcel parcel = Plugin.State.Parcels(MailWorld.Me).Last();
             Assert.Equal(parcels + 1, Plugin.State.CountParcels(MailWorld.Me));
             Assert.Equal(reward, parcel.Items.Single(i => i.Prefab == "Coins").Amount);
@@ -141,12 +141,12 @@ namespace BeltaRa.Tests
         [Fact]
         public void ArrivedMailIsCollectedThroughTheJournalAndAcknowledged()
         {
-            _w.Arrive("Thistle", 7);
-            int before = _w.Count("Thistle");
-            Assert.Contains("Thistle | 7", _w.Run("interact YAMM_Mailbox", "click Open Mail", "screen"));
-            string receipt = _w.Run("click Thistle", "click Collect", "screen");
+            _world.Arrive("Thistle", 7);
+            int before = _world.Count("Thistle");
+            Assert.Contains("Thistle | 7", _world.Run("interact YAMM_Mailbox", "click Open Mail", "screen"));
+            string receipt = _world.Run("click Thistle", "click Collect", "screen");
             Assert.Matches(@"\. Mail Received\n\d+\. Thistle\n\d+\. 7\n", receipt);
-            Assert.Equal(before + 7, _w.Count("Thistle"));
+            Assert.Equal(before + 7, _world.Count("Thistle"));
             Assert.DoesNotContain(Plugin.State.Parcels(MailWorld.Me).SelectMany(p => p.Items), i => i.Prefab == "Thistle");
             Assert.Contains(Plugin.State.MailAcknowledgements, a => a.Player == MailWorld.Me);
             Assert.Empty(Directory.GetFiles(Path.Combine(BepInEx.Paths.ConfigPath, "BeltaRa"), "mail_*"));
@@ -155,21 +155,21 @@ namespace BeltaRa.Tests
         [Fact]
         public void SelectedMailIsDiscardedAfterTheConfirmation()
         {
-            _w.Arrive("Flint", 4);
-            _w.Run("interact YAMM_Mailbox", "click Open Mail", "click Flint");
-            string confirm = _w.Run("click Discard", "screen");
+            _world.Arrive("Flint", 4);
+            _world.Run("interact YAMM_Mailbox", "click Open Mail", "click Flint");
+            string confirm = _world.Run("click Discard", "screen");
             Assert.Contains("These items will be permanently lost.", confirm);
             Assert.Contains("Flint", confirm);
-            _w.Run("click Discard");
+            _world.Run("click Discard");
             Assert.DoesNotContain(Plugin.State.Parcels(MailWorld.Me).SelectMany(p => p.Items), i => i.Prefab == "Flint");
-            Assert.Equal(0, _w.Count("Flint"));
+            Assert.Equal(0, _world.Count("Flint"));
         }
 
         [Fact]
         public void RavenPerchesOnTheMailboxWhileMailWaits()
         {
-            _w.Arrive("Feathers", 1);
-            _w.Run("wait 1.5");
+            _world.Arrive("Feathers", 1);
+            _world.Run("wait 1.5");
             Assert.Contains(Resources.FindObjectsOfTypeAll<MailboxTerminal>(), m => m.transform.Find("LocalMailBird") != null);
         }
 
@@ -180,19 +180,19 @@ namespace BeltaRa.Tests
             Plugin.State.AddParcel(new MailParcel { Player = id, Arrives = DateTime.UtcNow.AddHours(1).Ticks, Items = { new MailItem { Prefab = "Honey", Amount = 1 } } });
             try
             {
-                _w.Run("debugmode", "wait 1");
+                _world.Run("debugmode", "wait 1");
                 Assert.False(Plugin.State.HasPendingMail(DateTime.UtcNow.Ticks));
-                _w.Run("give Coins 20");
-                int coins = _w.Count("Coins");
+                _world.Run("give Coins 20");
+                int coins = _world.Count("Coins");
                 OpenPostal();
-                _w.Run("click +", "click Buy", "click Confirm");
-                Assert.Equal(coins, _w.Count("Coins"));
+                _world.Run("click +", "click Buy", "click Confirm");
+                Assert.Equal(coins, _world.Count("Coins"));
                 Assert.Equal(0, Plugin.State.Parcels(id).Last().Arrives);
             }
             finally
             {
-                _w.Close();
-                _w.Run("debugmode");
+                _world.Close();
+                _world.Run("debugmode");
             }
         }
 
@@ -219,11 +219,11 @@ namespace BeltaRa.Tests
                 {
                     Plugin.State.AddParcel(new MailParcel { Player = MailWorld.Me, Arrives = long.MaxValue, Items = { new MailItem { Prefab = "Resin", Amount = 1 } } });
                 }
-                _w.Run("give Coins 20");
-                int coins = _w.Count("Coins");
+                _world.Run("give Coins 20");
+                int coins = _world.Count("Coins");
                 OpenPostal();
-                Assert.Contains("Cart or stock changed. Review purchase.", _w.Run("click +", "click Buy", "click Confirm", "screen"));
-                Assert.Equal(coins, _w.Count("Coins"));
+                Assert.Contains("Cart or stock changed. Review purchase.", _world.Run("click +", "click Buy", "click Confirm", "screen"));
+                Assert.Equal(coins, _world.Count("Coins"));
             }
             finally
             {

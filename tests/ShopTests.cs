@@ -3,7 +3,7 @@ using UnityEngine.UI;
 
 namespace BeltaRa.Tests
 {
-    // The shop jobs (J10-J13) run from the start as a player runs them, on a hosted world and on a client of a server.
+    // The shop jobs run from the start as a player runs them, on a hosted world and on a client of a server.
     [Collection("Game")]
     public sealed class ShopTests : TempFolders
     {
@@ -44,7 +44,7 @@ namespace BeltaRa.Tests
                 s.Run("give Coins 20");
                 s.Run("interact Woodland_Trader");
                 string screen = s.Run("screen");
-                // J10: the tier-1 listings with price and stock, the wallet and the refresh timer.
+                // The tier-1 listings with price and stock, the wallet and the refresh timer.
                 Assert.Contains(". Buy Materials\n", screen);
                 Assert.Contains(". Refresh in 60 minutes\n", screen);
                 Assert.Matches(@"\. 20\n\d+\. \[Reset\]", screen);
@@ -52,7 +52,7 @@ namespace BeltaRa.Tests
                 Assert.Equal("5", cone.Price);
                 Assert.Equal("input: \"0\" / 23", cone.Field);
                 Assert.Equal("input: \"0\" / 23", Find(screen, "Beech Seeds").Field);
-                // J11: a full inventory; two cones bought, they drop at the player's feet.
+                // A full inventory; two cones bought, they drop at the player's feet.
                 Assert.Contains("Added 1550 Stone", s.Run("give Stone 1550"));
                 s.Run($"click {cone.Input + 2}");
                 s.Run($"click {cone.Input + 2}");
@@ -88,7 +88,7 @@ namespace BeltaRa.Tests
                     c.Run("give Coins 100");
                     c.Run("interact Woodland_Trader");
                     Row cone = Find(Await(c, @"Pine Cone\n\d+\. 5\n"), "Pine Cone");
-                    // J11 on a client: BUY, PREPARED, COMMIT, COMPLETED, TX_ACK; the journal is gone once acknowledged.
+                    // A purchase on a client: BUY, PREPARED, COMMIT, COMPLETED, TX_ACK; the journal is gone once acknowledged.
                     c.Run($"click {cone.Input + 2}");
                     c.Run($"click {cone.Input + 2}");
                     c.Run("click Buy");
@@ -110,7 +110,7 @@ namespace BeltaRa.Tests
                     c.Run("key Escape");
                     c.Run("interact Woodland_Trader");
                     Assert.Equal("input: \"0\" / 21", Find(Await(c, @"Pine Cone\n\d+\. 5\n\d+\. input: ""0"" / 21\n"), "Pine Cone").Field);
-                    // J12: the server's admin sets OfferRefreshMinutes to 1; the stock refills and the notice reaches the client.
+                    // The server's admin sets OfferRefreshMinutes to 1; the stock refills and the notice reaches the client.
                     c.Run("key Escape");
                     string cfg = Path.Combine(serverData, "belbevan.yamm.cfg");
                     File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("OfferRefreshMinutes = 60", "OfferRefreshMinutes = 1"));
@@ -169,7 +169,7 @@ namespace BeltaRa.Tests
                 s.Run("goto Woodland");
                 s.Run("give Coins 1000");
                 s.Run("interact Woodland_Trader");
-                // J10: tier-4 listings behind an unbeaten boss are marked unavailable; the tier's discount shows.
+                // Tier-4 listings behind an unbeaten boss are marked unavailable; the tier's discount shows.
                 string screen = s.Run("screen");
                 Assert.Contains(". Buy Materials (6% discount)\n", screen);
                 Assert.Matches(@"\. Queens Jam\n\d+\. \(Temporarily Unavailable\)\n", screen);
@@ -186,12 +186,12 @@ namespace BeltaRa.Tests
                 s.Run("click Buy");
                 s.Run("click Confirm");
                 Assert.Matches(@"\. Queens Jam\n\d+\. 19\n\d+\. Sold out\n", s.Run("screen"));
-                // J12: the scheduled refresh shows its notice while the window is closed.
+                // The scheduled refresh shows its notice while the window is closed.
                 s.Run("key Escape");
                 Await(s, "ORDERS REFRESHED");
                 s.Run("interact Woodland_Trader");
                 screen = s.Run("screen");
-                // J13: 12 sold of 12 in an hour: the price rises by exp(0.625 × 0.08) to 20 and the stock capacity
+                // 12 sold of 12 in an hour: the price rises by exp(0.625 × 0.08) to 20 and the stock capacity
                 // follows the sales a third of the way (half-life 48 h × 0.04) to 13.
                 jam = Find(screen, "Queens Jam");
                 Assert.Equal("20", jam.Price);

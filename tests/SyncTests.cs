@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace BeltaRa.Tests
 {
-    // Sites, terrain, pins and saves on a hosted world (jobs J1, J2, J4, J5, J33).
+    // Sites, terrain, pins and saves on a hosted world.
     [Collection("Game")]
     public sealed class SyncTests : TempFolders
     {
@@ -138,7 +138,7 @@ namespace BeltaRa.Tests
         }
     }
 
-    // A dedicated server in its own process for the client jobs (J3, J34, J35, J36).
+    // A dedicated server in its own process for the client jobs.
     public sealed class ServerFixture : IDisposable
     {
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "beltara-net-" + Guid.NewGuid().ToString("N"));

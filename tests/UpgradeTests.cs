@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace BeltaRa.Tests
 {
-    // Merchant development (J18-J21), the stall that follows its tier and its protection (J6-J8), the trader's look and speech (J9).
+    // Merchant development, the stall that follows its tier and its protection, the trader's look and speech.
     [Collection("Game")]
     public sealed class UpgradeTests : IDisposable
     {
