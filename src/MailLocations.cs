@@ -19,7 +19,7 @@ internal static class MailLocations
     private static readonly Dictionary<int, HashSet<ZDOID>> Index = CreateIndex();
     private static ZDOMan _manager;
     private static bool _warned;
-    private static readonly int MailboxHash = "YAMM_Mailbox".GetStableHashCode();
+    private static readonly int MailboxHash = MailboxUnlock.PrefabName.GetStableHashCode();
     private const float IndexRefreshSeconds = 2f;
     private static float _nextRefresh;
 
@@ -28,7 +28,7 @@ internal static class MailLocations
     /// </summary>
     private static Dictionary<int, HashSet<ZDOID>> CreateIndex()
     {
-        var index = new Dictionary<int, HashSet<ZDOID>> { { "YAMM_Mailbox".GetStableHashCode(), new HashSet<ZDOID>() } };
+        var index = new Dictionary<int, HashSet<ZDOID>> { { MailboxUnlock.PrefabName.GetStableHashCode(), new HashSet<ZDOID>() } };
         foreach (string type in EconomyState.Types) index.Add(Prefabs.Merchant(type, false).GetStableHashCode(), new HashSet<ZDOID>());
         return index;
     }

@@ -45,7 +45,7 @@ internal static class MailboxModel
             model.transform.SetParent(root.transform, false);
             // The workbench LOD supplies the level count, transition heights and fade settings.
             // Without it there is one level.
-            LODGroup source = prefabs.TryGetValue("piece_workbench", out var workbench) ? workbench.GetComponentInChildren<LODGroup>(true) : null;
+            LODGroup source = prefabs.TryGetValue(Prefabs.Workbench, out var workbench) ? workbench.GetComponentInChildren<LODGroup>(true) : null;
             LOD[] sourceLevels = source != null ? source.GetLODs() : Array.Empty<LOD>();
             // There is at least one level, so levels[0] always exists for the roof check and the
             // visibility pass.

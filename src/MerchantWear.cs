@@ -14,8 +14,8 @@ namespace BeltaRa
         /// </summary>
         internal static bool IsEconomyPrefab(string name)
         {
-            return name != null && (name.StartsWith("YAMM_Merchant_", StringComparison.Ordinal) ||
-                name == "YAMM_Mailbox" || name == "YAMM_Leaderboard");
+            return name != null && (name.StartsWith(Prefabs.MerchantPrefix, StringComparison.Ordinal) ||
+                name == MailboxUnlock.PrefabName || name == Prefabs.Leaderboard);
         }
 
         /// <summary>

@@ -23,7 +23,7 @@ namespace BeltaRa
         private static void Prefix(ZNetScene __instance)
         {
             GameObject sign = __instance.m_prefabs.FirstOrDefault(p =>
-                p != null && p.name == "sign");
+                p != null && p.name == Prefabs.Sign);
             if (sign == null)
             {
                 Plugin.Log.LogError("Merchant prefabs: vanilla sign prefab unavailable");
@@ -110,7 +110,7 @@ namespace BeltaRa
             PieceConfig config = new PieceConfig
             {
                 Name = $"{merchant} Merchant", Description = "Complete merchant settlement at its current tier",
-                PieceTable = "Hammer", Category = "Misc", Icon = piece.m_icon
+                PieceTable = Prefabs.Hammer, Category = "Misc", Icon = piece.m_icon
             };
             if (!PieceManager.Instance.AddPiece(new CustomPiece(clone, fixReference: false, config)))
                 Plugin.Log.LogError($"Failed to register {name} in Hammer");
@@ -151,7 +151,7 @@ namespace BeltaRa
             if (piece.m_icon == null)
             {
                 GameObject workbench = scene.m_prefabs.FirstOrDefault(p =>
-                    p != null && p.name == "piece_workbench");
+                    p != null && p.name == Prefabs.Workbench);
                 if (workbench != null)
                     piece.m_icon = workbench.GetComponent<Piece>()?.m_icon;
             }
@@ -269,7 +269,7 @@ namespace BeltaRa
                         MinDistance = Tuning.Generation.MinimumDistance,
                         MaxDistance = Tuning.Generation.MaximumDistance,
                         MinDistanceFromSimilar = Tuning.Generation.MinimumSpacing,
-                        Group = "YAMM_Merchant",
+                        Group = Prefabs.MerchantGroup,
                         MaxTerrainDelta = Tuning.Generation.MaximumTerrainDelta,
                         MinAltitude = Tuning.Generation.MinimumAltitude,
                         RandomRotation = true, IconPlaced = true, IconAlways = false

@@ -122,7 +122,6 @@ namespace BeltaRa
         private void CommitOutcome(PendingMerchantTransaction tx, Func<TransactionReceipt> apply)
         {
             TransactionReceipt receipt = null;
-            Action checkpoint = null;
             Action restore = null;
             // A Buy rolls back only the receipts and this prefab's sale and stock, rather than
             // taking a whole-state checkpoint.

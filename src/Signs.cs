@@ -58,7 +58,7 @@ namespace BeltaRa
             RegisterMerchantPrefabs.SetFallbackIcon(scene, piece);
             PieceConfig config = new PieceConfig
             {
-                Name = label, Description = description, PieceTable = "Hammer", Category = "Misc", Icon = piece.m_icon
+                Name = label, Description = description, PieceTable = Prefabs.Hammer, Category = "Misc", Icon = piece.m_icon
             };
             if (!PieceManager.Instance.AddPiece(new CustomPiece(clone, fixReference: false, config)))
                 Plugin.Log.LogError($"Failed to register {name} in Hammer");

@@ -117,7 +117,7 @@ internal static class StallBlueprints
         // An exact marker name wins; otherwise any merchant prefab whose "_UpgradeStation" suffix
         // matches the requested role. Null when neither exists.
         return pieces.Find(piece => piece.Prefab.Equals(marker, StringComparison.OrdinalIgnoreCase)) ??
-            pieces.Find(piece => Prefabs.IsMerchant(piece.Prefab) && piece.Prefab.EndsWith("_UpgradeStation", StringComparison.OrdinalIgnoreCase) == development);
+            pieces.Find(piece => Prefabs.IsMerchant(piece.Prefab) && piece.Prefab.EndsWith(Prefabs.DevelopmentSuffix, StringComparison.OrdinalIgnoreCase) == development);
     }
 
     internal static Vector3 CenterFootprint(List<BlueprintPiece> pieces)
